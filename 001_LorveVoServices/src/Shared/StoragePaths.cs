@@ -1,0 +1,10 @@
+namespace LorveVo.Shared;
+
+/// <summary>Folders on this machine where the program keeps the files it stores beside the database.</summary>
+public static class StoragePaths
+{
+    public static string DataRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WELNETIX BIOS", "WELNETIX Solution");
+
+    /// <summary>Reception and inspection photos; entities keep paths relative to this folder.</summary>
+    public static string MediaRoot => Path.Combine(DataRoot, "Media");
+}
