@@ -64,6 +64,24 @@ public sealed class TestDb : IDisposable
         return vehicle;
     }
 
+    /// <summary>
+    /// Stores the chain reception → approved quote → work order for a new vehicle, with one labour
+    /// line of the given amount on the quote and the work order.
+    /// </summary>
+    public WorkOrder AddWorkOrder(string status = "Pendiente", decimal labor = 100m, int? technicianId = null, string plate = "WO1")
+    {
+        var vehicle = AddVehicle(plate);
+        using var db = Factory.Create();
+        var reception = new VehicleReception { ReceptionNumber = "REC-" + plate, VehicleId = vehicle.Id, ReceivedAtUtc = DateTime.UtcNow, MileageIn = 50_000, Status = "Orden de trabajo", ReceivedByUserId = AdminId };
+        var quote = new Quote { VehicleReception = reception, QuoteNumber = "COT-" + plate, QuoteDateUtc = DateTime.UtcNow, ValidUntilUtc = DateTime.UtcNow.AddDays(15), Status = "Aprobada", LaborSubtotal = labor, TotalAmount = labor, CreatedByUserId = AdminId };
+        quote.Items.Add(new QuoteItem { ItemType = "Mano de obra", Code = "SRV-1", Description = "Servicio", Quantity = 1, UnitPrice = labor, LineTotal = labor });
+        var workOrder = new WorkOrder { WorkOrderNumber = "OT-" + plate, VehicleReception = reception, Quote = quote, TechnicianId = technicianId, Status = status, Priority = "Normal", CreatedByUserId = AdminId };
+        workOrder.Items.Add(new WorkOrderItem { ItemType = "Mano de obra", Code = "SRV-1", Description = "Servicio", Quantity = 1, UnitPrice = labor, LineTotal = labor, Status = "Completado" });
+        db.WorkOrders.Add(workOrder);
+        db.SaveChanges();
+        return workOrder;
+    }
+
     public void Dispose() => _connection.Dispose();
 
     /// <summary>SQLite has no rowversion type: a random default fills the concurrency tokens.</summary>
