@@ -463,7 +463,7 @@ public static class ProfessionalReportPdfExporter
     {
         public StringBuilder Commands { get; } = new();
 
-        public void Text(double x, double y, double size, string text, bool bold, PdfColor color)
+        public void Text(double x, double y, double size, string text, bool bold = false, PdfColor color = default)
         {
             Commands.Append(F(color.R)).Append(' ').Append(F(color.G)).Append(' ').Append(F(color.B)).Append(" rg\n");
             Commands.Append("BT /").Append(bold ? "F2" : "F1").Append(' ').Append(F(size)).Append(" Tf ")

@@ -16,375 +16,689 @@ public sealed partial class ReportService
     private static readonly string[] FinalReceptionStatuses = ["Entregado", "Cancelado"];
     private static readonly string[] FinalWorkOrderStatuses = ["Entregada", "Cancelada"];
 
+    /// <summary>
+    /// Every figure is read at call time; today's counts and sums use the half-open window [local
+    /// midnight, next local midnight), so a record stamped exactly at the next midnight falls into
+    /// tomorrow.
+    /// </summary>
     public async Task<DashboardSummary> GetDashboardAsync(CancellationToken ct = default)
     {
+        var today = DateTime.Now.Date;
+        // Local midnight converted to UTC gives the start of the workshop's local day, e.g. at
+        // UTC-6 the window runs from 06:00 UTC to 06:00 UTC the next day.
+        var dayStartUtc = today.ToUniversalTime();
+        // Each boundary is converted on its own, so a day that gains or loses an hour for daylight
+        // saving still ends at the next local midnight.
+        var dayEndUtc = today.AddDays(1).ToUniversalTime();
+
+        // One context serves every query below, so each count and list is awaited in turn; the
+        // context is disposed when the method returns.
         await using var db = _dbFactory.Create();
-        // "Today" is the UTC calendar day, so near local midnight the appointment list can cover a
-        // different day than the one the user sees.
-        var now = DateTime.UtcNow;
-        var dayStartUtc = now.Date;
-        var dayEndUtc = dayStartUtc.AddDays(1);
 
-        // This query is reused by the three counts and the list below; final statuses and
-        // soft-deleted orders are always left out.
-        var activeWorkOrders = db.WorkOrders
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                !FinalWorkOrderStatuses.Contains(x.Status));
+        // This only builds the query for open receptions; each count that uses it sends its own
+        // query to the database.
+        var receptions = db.VehicleReceptions.AsNoTracking()
+            .Where(x => x.IsActive && !FinalReceptionStatuses.Contains(x.Status));
 
-        var customerWaitingCount = await activeWorkOrders.CountAsync(x => x.Priority == "Cliente espera", ct);
-        var prewarningCount = await activeWorkOrders.CountAsync(x => x.Prewarning, ct);
-        var partsPendingCount = await activeWorkOrders.CountAsync(x => x.PartsAvailabilityPending.HasValue && x.PartsAvailabilityPending.Value > 0m, ct);
+        // Shared base for open work orders, reused by the repair, parts and bay counts so they all
+        // leave out the same final statuses.
+        var workOrders = db.WorkOrders.AsNoTracking()
+            .Where(x => x.IsActive && !FinalWorkOrderStatuses.Contains(x.Status));
 
-        var appointments = await db.Appointments
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
+        // Initializers run in written order, so the queries run one after another on the same
+        // context.
+        var summary = new DashboardSummary
+        {
+            VehiclesInShop =
+                await receptions.CountAsync(ct),
+
+            InRepair = await workOrders.CountAsync(
+                x => x.Status == "En reparación" || x.Status == "Asignada",
+                ct),
+
+            WaitingApproval = await db.Quotes.AsNoTracking().CountAsync(x =>
+                x.IsActive && (x.Status == "Borrador" || x.Status == "Enviada"),
+                ct),
+
+            WaitingParts = await workOrders.CountAsync(
+                x => x.Status == "Esperando piezas",
+                ct),
+
+            ReadyForDelivery = await db.WorkOrders.AsNoTracking().CountAsync(
+                x => x.IsActive && x.Status == "Completada",
+                ct),
+
+            // La agenda es el día en que el asesor debe asomarse al panel: se
+            // incluyen las citas ya atendidas para no mostrar "0 hoy" á media
+            // mañana, pero se salta las canceladas para no engañarnos.
+            AppointmentsToday = await db.Appointments.AsNoTracking().CountAsync(x =>
+                x.IsActive &&
                 x.ScheduledAtUtc >= dayStartUtc &&
                 x.ScheduledAtUtc < dayEndUtc &&
-                x.Status != "Cancelada" &&
-                x.Status != "No-show")
-            .OrderBy(x => x.ScheduledAtUtc)
-            .Take(12)
-            .Select(x => new
-            {
-                x.ScheduledAtUtc,
-                Customer = x.CustomerName,
-                Vehicle = (x.Vehicle.Make + " " + x.Vehicle.Model).Trim(),
-                x.Vehicle.Plate,
-                x.ServiceType,
-                x.Status
-            })
-            .ToListAsync(ct);
+                x.Status != "Cancelada",
+                ct),
 
-        var todayAppointments = appointments.Select(x =>
-        {
-            // The stored value is marked as UTC before conversion, so the displayed time becomes
-            // local even when the provider returns an unspecified Kind.
-            var localTime = DateTime.SpecifyKind(x.ScheduledAtUtc, DateTimeKind.Utc).ToLocalTime();
-            return new DashboardAppointmentItem(
-                localTime.ToString("HH:mm"),
-                x.Customer,
-                x.Vehicle,
-                x.Plate,
-                x.ServiceType,
-                x.Status);
-        }).ToList();
+            // "enReparación" se mide á nivel de puesto: una bahía distinta con
+            // una OT asignada siquiera (p. ej. Esperando piezas) sigue contando
+            // como ocupada. Es una cuenta deliberadamente independiente del
+            // filtro de IsActive de la bahía: queremos que un puesto bloqueado
+            // sigue viéndose como ocupado hasta que se libere de verdad.
+            OccupiedBays = await workOrders
+                .Where(x => x.ServiceBayId != null)
+                .Select(x => x.ServiceBayId)
+                .Distinct()
+                .CountAsync(ct),
 
-        // Pre-warned orders come first, then those expected soonest; orders with no expected date
-        // go last, and ties go to the most recently touched.
-        var workOrders = await activeWorkOrders
-            .OrderByDescending(x => x.Prewarning)
-            .ThenBy(x => x.NextExpectedAtUtc ?? (DateTime?)DateTime.MaxValue)
-            .ThenByDescending(x => x.UpdatedAt ?? x.CreatedAt)
-            .Take(12)
-            .Select(x => new DashboardWorkOrderItem(
-                x.Code,
-                x.CustomerName,
-                (x.Vehicle.Make + " " + x.Vehicle.Model).Trim(),
-                x.Status,
-                x.Priority,
-                x.Prewarning,
-                x.NextExpectedAtUtc,
-                x.Lines.Where(l => l.DeletedAt == null).Sum(l => (decimal?)l.TotalAmount) ?? 0m))
-            .ToListAsync(ct);
+            ActiveTechnicians = await db.Technicians.AsNoTracking().CountAsync(x => x.IsActive, ct),
 
-        // Items already below minimum come first, because the most negative gap sorts first.
-        var inventoryAlerts = await db.InventoryItems
-            .AsNoTracking()
-            .Where(x => x.DeletedAt == null && x.IsActive && x.CurrentStock <= x.MinimumStock)
-            .OrderBy(x => x.CurrentStock - x.MinimumStock)
-            .Take(12)
-            .Select(x => new DashboardInventoryAlertItem(x.Code, x.Name, x.CurrentStock, x.MinimumStock))
-            .ToListAsync(ct);
+            LowStockItems = await db.InventoryItems.AsNoTracking().CountAsync(x =>
+                x.IsActive && x.StockQuantity <= x.MinimumStock, ct),
 
-        var summary = new DashboardSummary(
-            customerWaitingCount,
-            prewarningCount,
-            partsPendingCount,
-            todayAppointments,
-            workOrders,
-            inventoryAlerts);
+            InvoicedToday = await db.Invoices.AsNoTracking().Where(x =>
+                x.IsActive && x.InvoiceDateUtc >= dayStartUtc && x.InvoiceDateUtc < dayEndUtc)
+                .SumAsync(x => (decimal?)x.TotalAmount, ct) ?? 0m,
 
+            CollectedToday = await db.Payments.AsNoTracking().Where(x =>
+                x.IsActive && x.PaidAtUtc >= dayStartUtc && x.PaidAtUtc < dayEndUtc)
+                .SumAsync(x => (decimal?)x.Amount, ct) ?? 0m,
+
+            Outstanding = await db.Invoices.AsNoTracking()
+                .Where(x => x.IsActive && x.BalanceDue > 0)
+                .SumAsync(x => (decimal?)x.BalanceDue, ct) ?? 0m,
+
+            ActiveWorkOrders = await db.WorkOrders.AsNoTracking()
+                .Where(x => x.IsActive && !FinalWorkOrderStatuses.Contains(x.Status))
+                .OrderByDescending(x => x.OpenedAtUtc)
+                .Take(8)
+                .Select(x => new DashboardWorkOrderItem(
+                    x.WorkOrderNumber,
+                    x.VehicleReception.Vehicle.LicensePlate,
+                    x.VehicleReception.Vehicle.Make + " " + x.VehicleReception.Vehicle.Model,
+                    x.VehicleReception.Vehicle.Customer.FirstName + " " + x.VehicleReception.Vehicle.Customer.LastName,
+                    x.Status,
+                    x.Technician != null ? x.Technician.FullName : "Sin asignar",
+                    x.ServiceBay != null ? x.ServiceBay.Name : "—",
+                    x.EstimatedDeliveryUtc.HasValue
+                        ? x.EstimatedDeliveryUtc.Value.ToString("MM/dd HH:mm")
+                        : "—"))
+                .ToListAsync(ct),
+
+            TodayAppointments = (await db.Appointments.AsNoTracking()
+                .Where(x => x.IsActive
+                    && x.ScheduledAtUtc >= dayStartUtc
+                    && x.ScheduledAtUtc < dayEndUtc
+                    && x.Status != "Cancelada")
+                .OrderBy(x => x.ScheduledAtUtc)
+                .Take(8)
+                .Select(x => new
+                {
+                    x.ScheduledAtUtc,
+                    Customer = x.Customer.FirstName + " " + x.Customer.LastName,
+                    Vehicle = x.Vehicle != null ? x.Vehicle.Make + " " + x.Vehicle.Model : "—",
+                    Plate = x.Vehicle != null ? x.Vehicle.LicensePlate : "—",
+                    x.ServiceType,
+                    x.Status
+                })
+                .ToListAsync(ct))
+                .Select(x =>
+                {
+                    // The stored value is treated as UTC before converting; without SpecifyKind, a
+                    // value with an unspecified kind would be converted as if it were local time
+                    // and the hour would shift. This step runs in memory after ToListAsync, so the
+                    // conversion and formatting use the server's time zone.
+                    var local = DateTime.SpecifyKind(x.ScheduledAtUtc, DateTimeKind.Utc).ToLocalTime();
+                    return new DashboardAppointmentItem(
+                        local.ToString("HH:mm"),
+                        x.Customer,
+                        x.Vehicle,
+                        x.Plate,
+                        x.ServiceType,
+                        x.Status);
+                })
+                .ToList(),
+
+            InventoryAlerts = await db.InventoryItems.AsNoTracking()
+                .Where(x => x.IsActive && x.StockQuantity <= x.MinimumStock)
+                .OrderBy(x => x.StockQuantity - x.MinimumStock)
+                .Take(8)
+                .Select(x => new DashboardInventoryAlertItem(
+                    x.Sku,
+                    x.Name,
+                    x.StockQuantity,
+                    x.MinimumStock,
+                    x.StockQuantity <= 0 ? "Agotado" : "Bajo"))
+                .ToListAsync(ct)
+        };
+
+        // Empty tables give zeros and empty lists, because the sums fall back to 0m when there are
+        // no rows.
         return summary;
     }
 
-    public async Task<ReportSummary> GetReportAsync(DateTime fromLocal, DateTime toLocal, CancellationToken ct = default)
+    /// <summary>
+    /// Builds the report for the local calendar days fromLocal..toLocal inclusive, plus a
+    /// comparison against the same number of days immediately before. All queries share one context
+    /// and run one after another, so the figures are not taken from a single snapshot.
+    /// </summary>
+    public async Task<ReportSummary> GetReportAsync(
+        DateTime fromLocal,
+        DateTime toLocal,
+        CancellationToken ct = default)
     {
-        await using var db = _dbFactory.Create();
-        // Dates are taken as local calendar days and converted to UTC bounds; the upper bound is
-        // the start of the day after toLocal, so the whole last day is included and every range
-        // below is half-open.
+        // A reversed range is accepted and swapped rather than rejected, so callers may pass the
+        // dates in either order.
+        if (toLocal.Date < fromLocal.Date)
+        {
+            var temp = toLocal;
+            toLocal = fromLocal;
+            fromLocal = temp;
+        }
+
+        // Bounds are local midnights converted to UTC, and every filter uses >= from and <
+        // toExclusive. A record stamped exactly at midnight therefore lands in exactly one day and
+        // is never counted twice across adjacent reports.
         var fromUtc = fromLocal.Date.ToUniversalTime();
+        // Adding one day before converting makes the end exclusive, so the whole last local day is
+        // included. For 1 to 3 March this covers local midnight 1 March up to local midnight 4
+        // March.
         var toExclusiveUtc = toLocal.Date.AddDays(1).ToUniversalTime();
-        // The previous window has the same length as the current one and ends where it starts; for
-        // 1–7 March local it covers the seven days just before.
-        var previousFromUtc = fromUtc.AddTicks(-(toExclusiveUtc - fromUtc).Ticks);
+        // Inclusive day count: 1 to 3 March gives 2 + 1 = 3. The swap above keeps it at least 1,
+        // and Math.Max guards the single-day case anyway.
+        var days = Math.Max(1, (toLocal.Date - fromLocal.Date).Days + 1);
+        // The previous period is the same length and ends where this one starts. For a 3-day range
+        // starting 10 March it covers 7, 8 and 9 March, with no gap and no overlap.
+        var previousFromUtc = fromUtc.AddDays(-days);
         var previousToExclusiveUtc = fromUtc;
 
-        var totalSales = await db.Invoices
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Status != "Borrador" &&
-                x.Status != "Anulada" &&
-                x.IssuedAt >= fromUtc &&
-                x.IssuedAt < toExclusiveUtc)
-            .SumAsync(x => (decimal?)x.TotalAmount, ct) ?? 0m;
+        await using var db = _dbFactory.Create();
 
-        var previousTotalSales = await db.Invoices
+        var invoices = db.Invoices
             .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Status != "Borrador" &&
-                x.Status != "Anulada" &&
-                x.IssuedAt >= previousFromUtc &&
-                x.IssuedAt < previousToExclusiveUtc)
-            .SumAsync(x => (decimal?)x.TotalAmount, ct) ?? 0m;
+            .Where(x => x.IsActive &&
+                        x.InvoiceDateUtc >= fromUtc &&
+                        x.InvoiceDateUtc < toExclusiveUtc);
 
-        var receptionCount = await db.Receptions
+        var payments = db.Payments
             .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.ReceivedAt >= fromUtc &&
-                x.ReceivedAt < toExclusiveUtc)
-            .CountAsync(ct);
+            .Where(x => x.IsActive &&
+                        x.PaidAtUtc >= fromUtc &&
+                        x.PaidAtUtc < toExclusiveUtc);
 
-        var previousReceptionCount = await db.Receptions
+        var workOrders = db.WorkOrders
             .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.ReceivedAt >= previousFromUtc &&
-                x.ReceivedAt < previousToExclusiveUtc)
-            .CountAsync(ct);
+            .Where(x => x.IsActive &&
+                        x.OpenedAtUtc >= fromUtc &&
+                        x.OpenedAtUtc < toExclusiveUtc);
 
-        var workOrderCount = await db.WorkOrders
+        var expenses = db.Expenses
             .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.CreatedAt >= fromUtc &&
-                x.CreatedAt < toExclusiveUtc)
-            .CountAsync(ct);
+            .Where(x => x.IsActive &&
+                        x.ExpenseDateUtc >= fromUtc &&
+                        x.ExpenseDateUtc < toExclusiveUtc);
 
-        var previousWorkOrderCount = await db.WorkOrders
+        var supplierPayments = db.SupplierPayments
             .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.CreatedAt >= previousFromUtc &&
-                x.CreatedAt < previousToExclusiveUtc)
-            .CountAsync(ct);
+            .Where(x => x.IsActive &&
+                        x.PaidAtUtc >= fromUtc &&
+                        x.PaidAtUtc < toExclusiveUtc);
 
-        var statusRows = await db.WorkOrders
+        var payrollPaid = db.TechnicianPayrollPeriods
             .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.CreatedAt >= fromUtc &&
-                x.CreatedAt < toExclusiveUtc)
-            .GroupBy(x => x.Status)
-            .Select(g => new { Status = g.Key, Quantity = g.Count() })
-            .OrderByDescending(x => x.Quantity)
-            .ToListAsync(ct);
+            .Where(x => x.IsActive &&
+                        x.PaidAtUtc != null &&
+                        x.PaidAtUtc >= fromUtc &&
+                        x.PaidAtUtc < toExclusiveUtc);
 
-        var statuses = statusRows.Select(x => new ReportStatusItem(x.Status, x.Quantity)).ToList();
+        var summary = new ReportSummary
+        {
+            FromLocal = fromLocal.Date,
+            ToLocal = toLocal.Date,
 
-        // Orders with a null or empty technician name are pooled under one "Sin técnico" row. An
-        // order counts as completed when it is either "Entregada" or "Costos".
-        var technicianRows = await db.WorkOrders
+            Receptions = await db.VehicleReceptions
+                .AsNoTracking()
+                .CountAsync(x => x.IsActive &&
+                                 x.ReceivedAtUtc >= fromUtc &&
+                                 x.ReceivedAtUtc < toExclusiveUtc, ct)
+        };
+
+        summary.WorkOrders = await workOrders.CountAsync(ct);
+        // Both "Completada" and "Entregada" count as completed, so a delivered order still counts
+        // toward the completion rate. The same pair is used for the technician ranking below and
+        // must stay in step with it.
+        summary.CompletedWorkOrders = await workOrders.CountAsync(
+            x => x.Status == "Completada" || x.Status == "Entregada",
+            ct);
+
+        summary.DeliveredVehicles = await db.VehicleDeliveries
             .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.CreatedAt >= fromUtc &&
-                x.CreatedAt < toExclusiveUtc)
+            .CountAsync(x => x.IsActive &&
+                             x.DeliveredAtUtc >= fromUtc &&
+                             x.DeliveredAtUtc < toExclusiveUtc,
+                       ct);
+
+        summary.Appointments = await db.Appointments
+            .AsNoTracking()
+            .CountAsync(x => x.IsActive &&
+                             x.ScheduledAtUtc >= fromUtc &&
+                             x.ScheduledAtUtc < toExclusiveUtc &&
+                             x.Status != "Cancelada", ct);
+
+        summary.NewCustomers = await db.Customers
+            .AsNoTracking()
+            .CountAsync(x => x.IsActive &&
+                             x.CreatedAtUtc >= fromUtc &&
+                             x.CreatedAtUtc < toExclusiveUtc, ct);
+
+        // Casting to decimal? makes an empty set sum to null, which ?? turns into 0. A plain
+        // decimal Sum over no rows would fail when translated to SQL. The same pattern is repeated
+        // below.
+        summary.Invoiced = await invoices.SumAsync(
+            x => (decimal?)x.TotalAmount,
+            ct) ?? 0;
+
+        summary.Collected = await payments.SumAsync(
+            x => (decimal?)x.Amount,
+            ct) ?? 0;
+
+        // Outstanding and the stock and payable figures below ignore the date range. They are
+        // current balances at the moment the report runs, so rerunning an old range gives
+        // different values.
+        summary.Outstanding = await db.Invoices
+            .AsNoTracking()
+            .Where(x => x.IsActive && x.BalanceDue > 0)
+            .SumAsync(x => (decimal?)x.BalanceDue, ct) ?? 0;
+
+        // These line filters check the line's IsActive but not the invoice's, unlike TopServices,
+        // so this figure can differ from the top-services total.
+        summary.PartsRevenue = await db.InvoiceItems
+            .AsNoTracking()
+            .Where(x => x.IsActive &&
+                        x.Invoice.InvoiceDateUtc >= fromUtc &&
+                        x.Invoice.InvoiceDateUtc < toExclusiveUtc &&
+                        x.ItemType == "Pieza")
+            .SumAsync(x => (decimal?)x.LineTotal, ct) ?? 0;
+
+        summary.LaborRevenue = await db.InvoiceItems
+            .AsNoTracking()
+            .Where(x => x.IsActive &&
+                        x.Invoice.InvoiceDateUtc >= fromUtc &&
+                        x.Invoice.InvoiceDateUtc < toExclusiveUtc &&
+                        x.ItemType == "Mano de obra")
+            .SumAsync(x => (decimal?)x.LineTotal, ct) ?? 0;
+
+        summary.OperatingExpenses =
+            await expenses.SumAsync(
+                x => (decimal?)x.Amount,
+                ct) ?? 0;
+
+        summary.SupplierPayments =
+            await supplierPayments.SumAsync(
+                x => (decimal?)x.Amount,
+                ct) ?? 0;
+
+        summary.PayrollPaid =
+            await payrollPaid.SumAsync(
+                x => (decimal?)x.TotalPay,
+                ct) ?? 0;
+
+        summary.InventoryValue =
+            await db.InventoryItems
+                .AsNoTracking()
+                .Where(x => x.IsActive)
+                .SumAsync(
+                    x => (decimal?)(
+                        x.StockQuantity * x.CostPrice
+                    ),
+                    ct) ?? 0;
+
+        summary.OpenPayables =
+            await db.SupplierPayables
+                .AsNoTracking()
+                .Where(x => x.IsActive && x.BalanceDue > 0)
+                .SumAsync(
+                    x => (decimal?)x.BalanceDue,
+                    ct) ?? 0;
+
+        // Overdue is judged against the current UTC time, not the end of the report range.
+        summary.OverduePayables =
+            await db.SupplierPayables
+                .AsNoTracking()
+                .Where(x => x.IsActive &&
+                            x.BalanceDue > 0 &&
+                            x.DueAtUtc < DateTime.UtcNow)
+                .SumAsync(
+                    x => (decimal?)x.BalanceDue,
+                    ct) ?? 0;
+
+        // Cash view: money collected minus cash paid out. Invoiced but unpaid amounts and unpaid
+        // payables do not affect it.
+        summary.NetOperatingCash =
+            summary.Collected
+            - summary.OperatingExpenses
+            - summary.SupplierPayments
+            - summary.PayrollPaid;
+
+        // This issues an extra count query only when something was invoiced. Max(1, …) keeps the
+        // divisor non-zero. Example: 1500 invoiced over 3 invoices gives 500.
+        summary.AverageTicket =
+            summary.Invoiced > 0
+                ? summary.Invoiced /
+                  Math.Max(
+                      1,
+                      await invoices.CountAsync(ct))
+                : 0;
+
+        // Collected can come from invoices of earlier periods, so the rate can exceed 100.
+        // Example: 1200 collected against 1000 invoiced gives 120.
+        summary.CollectionRate =
+            summary.Invoiced > 0
+                ? summary.Collected /
+                  summary.Invoiced * 100m
+                : 0;
+
+        // The cast to decimal avoids integer division. Example: 7 of 9 orders gives about 77.78,
+        // not 0.
+        summary.CompletionRate =
+            summary.WorkOrders > 0
+                ? (decimal)summary.CompletedWorkOrders /
+                  summary.WorkOrders * 100m
+                : 0;
+
+        var previousInvoices = db.Invoices
+            .AsNoTracking()
+            .Where(x => x.IsActive &&
+                        x.InvoiceDateUtc >= previousFromUtc &&
+                        x.InvoiceDateUtc < previousToExclusiveUtc);
+
+        var previousPayments = db.Payments
+            .AsNoTracking()
+            .Where(x => x.IsActive &&
+                        x.PaidAtUtc >= previousFromUtc &&
+                        x.PaidAtUtc < previousToExclusiveUtc);
+
+        var previousExpenses = db.Expenses
+            .AsNoTracking()
+            .Where(x => x.IsActive &&
+                        x.ExpenseDateUtc >= previousFromUtc &&
+                        x.ExpenseDateUtc < previousToExclusiveUtc);
+
+        var previousSupplierPayments = db.SupplierPayments
+            .AsNoTracking()
+            .Where(x => x.IsActive &&
+                        x.PaidAtUtc >= previousFromUtc &&
+                        x.PaidAtUtc < previousToExclusiveUtc);
+
+        var previousPayroll = db.TechnicianPayrollPeriods
+            .AsNoTracking()
+            .Where(x => x.IsActive &&
+                        x.PaidAtUtc != null &&
+                        x.PaidAtUtc >= previousFromUtc &&
+                        x.PaidAtUtc < previousToExclusiveUtc);
+
+        summary.PreviousInvoiced =
+            await previousInvoices.SumAsync(
+                x => (decimal?)x.TotalAmount,
+                ct) ?? 0;
+
+        summary.PreviousCollected =
+            await previousPayments.SumAsync(
+                x => (decimal?)x.Amount,
+                ct) ?? 0;
+
+        var previousExpensesTotal =
+            await previousExpenses.SumAsync(
+                x => (decimal?)x.Amount,
+                ct) ?? 0;
+
+        var previousSupplierTotal =
+            await previousSupplierPayments.SumAsync(
+                x => (decimal?)x.Amount,
+                ct) ?? 0;
+
+        var previousPayrollTotal =
+            await previousPayroll.SumAsync(
+                x => (decimal?)x.TotalPay,
+                ct) ?? 0;
+
+        // Uses the same formula as NetOperatingCash, so the percent change compares like with
+        // like.
+        summary.PreviousNetOperatingCash =
+            summary.PreviousCollected
+            - previousExpensesTotal
+            - previousSupplierTotal
+            - previousPayrollTotal;
+
+        summary.InvoicedChangePercent =
+            PercentChange(
+                summary.Invoiced,
+                summary.PreviousInvoiced);
+
+        summary.CollectedChangePercent =
+            PercentChange(
+                summary.Collected,
+                summary.PreviousCollected);
+
+        // Net cash can be negative in either period, so the sign of this change needs care when
+        // the result is read.
+        summary.NetCashChangePercent =
+            PercentChange(
+                summary.NetOperatingCash,
+                summary.PreviousNetOperatingCash);
+
+        summary.WorkOrdersByStatus =
+            await workOrders
+                .GroupBy(x => x.Status)
+                .Select(x => new
+                {
+                    Status = x.Key,
+                    Quantity = x.Count()
+                })
+                .OrderByDescending(x => x.Quantity)
+                .Select(x => new ReportStatusItem(
+                    x.Status,
+                    x.Quantity))
+                .ToListAsync(ct);
+
+        // Orders without a technician are left out, so these counts can add up to less than
+        // WorkOrders. Grouping by id as well as name keeps two technicians with the same name
+        // apart.
+        summary.TechnicianPerformance =
+            await workOrders
+                .Where(x => x.TechnicianId != null)
+                .GroupBy(x => new
+                {
+                    x.TechnicianId,
+                    Name = x.Technician!.FullName
+                })
+                .Select(x => new
+                {
+                    Technician = x.Key.Name,
+                    WorkOrders = x.Count(),
+                    Completed = x.Count(
+                        y => y.Status == "Completada" ||
+                             y.Status == "Entregada"),
+                    BilledAmount =
+                        x.SelectMany(y => y.Items)
+                         .Where(i =>
+                             i.IsActive &&
+                             i.Status != "No realizado")
+                         .Sum(i => (decimal?)i.LineTotal)
+                         ?? 0
+                })
+                .OrderByDescending(x => x.BilledAmount)
+                .Select(x => new ReportTechnicianItem(
+                    x.Technician,
+                    x.WorkOrders,
+                    x.Completed,
+                    x.BilledAmount))
+                .ToListAsync(ct);
+
+        summary.ExpensesByCategory =
+            await expenses
+                .GroupBy(x => x.Category)
+                .Select(x => new
+                {
+                    Name = x.Key,
+                    Amount =
+                        x.Sum(y => (decimal)y.Amount)
+                })
+                .OrderByDescending(x => x.Amount)
+                .Select(x => new ReportNamedAmountItem(
+                    x.Name,
+                    x.Amount))
+                .ToListAsync(ct);
+
+        // Services are grouped by their free-text Description, so a spelling variant becomes a
+        // separate row. Only the 10 largest are kept.
+        summary.TopServices =
+            await db.InvoiceItems
+                .AsNoTracking()
+                .Where(x => x.IsActive &&
+                            x.Invoice.IsActive &&
+                            x.Invoice.InvoiceDateUtc >= fromUtc &&
+                            x.Invoice.InvoiceDateUtc < toExclusiveUtc &&
+                            x.ItemType == "Mano de obra")
+                .GroupBy(x => x.Description)
+                .Select(x => new
+                {
+                    Name = x.Key,
+                    Amount =
+                        x.Sum(y => (decimal)y.LineTotal)
+                })
+                .OrderByDescending(x => x.Amount)
+                .Take(10)
+                .Select(x => new ReportNamedAmountItem(
+                    x.Name,
+                    x.Amount))
+                .ToListAsync(ct);
+
+        // Grouping includes CustomerId so two customers with the same name stay separate, even
+        // though only the name is shown.
+        summary.TopCustomers =
+            await db.Invoices
+                .AsNoTracking()
+                .Where(x => x.IsActive &&
+                            x.InvoiceDateUtc >= fromUtc &&
+                            x.InvoiceDateUtc < toExclusiveUtc)
+                .GroupBy(x => new
+                {
+                    x.WorkOrder.VehicleReception
+                        .Vehicle.CustomerId,
+                    FirstName =
+                        x.WorkOrder.VehicleReception
+                            .Vehicle.Customer.FirstName,
+                    LastName =
+                        x.WorkOrder.VehicleReception
+                            .Vehicle.Customer.LastName
+                })
+                .Select(x => new
+                {
+                    Name =
+                        x.Key.FirstName + " " +
+                        x.Key.LastName,
+                    Amount =
+                        x.Sum(y =>
+                            (decimal)y.TotalAmount)
+                })
+                .OrderByDescending(x => x.Amount)
+                .Take(10)
+                .Select(x => new ReportNamedAmountItem(
+                    x.Name,
+                    x.Amount))
+                .ToListAsync(ct);
+
+        // Days come from the .Date of the UTC timestamp, not the local date. Records near local
+        // midnight can fall on a neighbouring day here, and the dates may differ from the report's
+        // local range.
+        var invoiceDays = await invoices
+            .GroupBy(x => x.InvoiceDateUtc.Date)
             .Select(x => new
             {
-                Technician = x.AssignedTechnicianName == null || x.AssignedTechnicianName == ""
-                    ? "Sin técnico"
-                    : x.AssignedTechnicianName,
-                x.Status,
-                BilledAmount = x.Lines.Where(l => l.DeletedAt == null).Sum(l => (decimal?)l.TotalAmount)
+                Day = x.Key,
+                Amount = x.Sum(y =>
+                                (decimal)y.TotalAmount)
             })
-            .GroupBy(x => x.Technician)
-            .Select(g => new
+            .ToListAsync(ct);
+
+        var paymentDays = await payments
+            .GroupBy(x => x.PaidAtUtc.Date)
+            .Select(x => new
             {
-                Technician = g.Key,
-                WorkOrders = g.Count(),
-                Completed = g.Count(x => x.Status == "Entregada" || x.Status == "Costos"),
-                BilledAmount = g.Sum(x => x.BilledAmount ?? 0m)
+                Day = x.Key,
+                Amount = x.Sum(y =>
+                                (decimal)y.Amount)
             })
-            .OrderByDescending(x => x.BilledAmount)
             .ToListAsync(ct);
 
-        var technicians = technicianRows.Select(x => new ReportTechnicianItem(x.Technician, x.WorkOrders, x.Completed, x.BilledAmount)).ToList();
-
-        // Only live part lines linked to an inventory item are counted, and they are ranked by
-        // quantity sold, not by amount.
-        var partRows = await db.Invoices
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Status != "Borrador" &&
-                x.Status != "Anulada" &&
-                x.IssuedAt >= fromUtc &&
-                x.IssuedAt < toExclusiveUtc)
-            .SelectMany(x => x.Lines.Where(l => l.DeletedAt == null && l.Source == "Repuesto" && l.InventoryItem != null), (invoice, line) => new { Key = line.InventoryItem!.Name, line.Quantity })
-            .GroupBy(x => x.Key)
-            .Select(g => new { Name = g.Key, Amount = g.Sum(x => x.Quantity) })
-            .OrderByDescending(x => x.Amount)
+        var expenseDays = await expenses
+            .GroupBy(x => x.ExpenseDateUtc.Date)
+            .Select(x => new
+            {
+                Day = x.Key,
+                Amount = x.Sum(y =>
+                                (decimal)y.Amount)
+            })
             .ToListAsync(ct);
 
-        var parts = partRows.Select(x => new ReportNamedAmountItem(x.Name, x.Amount)).ToList();
-
-        var laborRows = await db.Invoices
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Status != "Borrador" &&
-                x.Status != "Anulada" &&
-                x.IssuedAt >= fromUtc &&
-                x.IssuedAt < toExclusiveUtc)
-            .SelectMany(x => x.Lines.Where(l => l.DeletedAt == null && l.Source == "Mano de obra" && l.LaborService != null), (invoice, line) => new { Key = line.LaborService!.Name, line.TotalAmount })
-            .GroupBy(x => x.Key)
-            .Select(g => new { Name = g.Key, Amount = g.Sum(x => x.TotalAmount) })
-            .OrderByDescending(x => x.Amount)
+        var supplierDays = await supplierPayments
+            .GroupBy(x => x.PaidAtUtc.Date)
+            .Select(x => new
+            {
+                Day = x.Key,
+                Amount = x.Sum(y =>
+                                (decimal)y.Amount)
+            })
             .ToListAsync(ct);
 
-        var laborServices = laborRows.Select(x => new ReportNamedAmountItem(x.Name, x.Amount)).ToList();
-
-        // Revenue here is credited to the technician on each invoice line, so it can differ from
-        // the per-order technician shown in the table above.
-        var technicianRevenueRows = await db.Invoices
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Status != "Borrador" &&
-                x.Status != "Anulada" &&
-                x.IssuedAt >= fromUtc &&
-                x.IssuedAt < toExclusiveUtc)
-            .SelectMany(x => x.Lines.Where(l => l.DeletedAt == null), (invoice, line) => new { Key = line.Technician == null || line.Technician == "" ? "Sin técnico" : line.Technician, line.TotalAmount })
-            .GroupBy(x => x.Key)
-            .Select(g => new { Name = g.Key, Amount = g.Sum(x => x.TotalAmount) })
-            .OrderByDescending(x => x.Amount)
-            .ToListAsync(ct);
-
-        var technicianRevenue = technicianRevenueRows.Select(x => new ReportNamedAmountItem(x.Name, x.Amount)).ToList();
-
-        // This balance is not limited to the report period; it sums every open receivable with a
-        // positive balance.
-        var receivableBalance = await db.AccountsReceivable.Where(x => x.DeletedAt == null && x.Status != "Pagada" && x.Status != "Anulada" && x.Balance > 0m).SumAsync(x => (decimal?)x.Balance, ct) ?? 0m;
-        // Overdue is measured against the current time, not the end of the report period, so
-        // rerunning an old report can give a different figure.
-        var overdueBalance = await db.AccountsReceivable.Where(x => x.DeletedAt == null && x.Status != "Pagada" && x.Status != "Anulada" && x.Balance > 0m && x.DueDate < DateTime.UtcNow).SumAsync(x => (decimal?)x.Balance, ct) ?? 0m;
-
-        var expensesTotal = await db.Expenses.Where(x => x.DeletedAt == null && x.IsActive && x.IncurredAt >= fromUtc && x.IncurredAt < toExclusiveUtc).SumAsync(x => (decimal?)x.Amount, ct) ?? 0m;
-        var paymentsTotal = await db.Payments.Where(x => x.DeletedAt == null && x.Status == "Pagado" && x.PaidAt >= fromUtc && x.PaidAt < toExclusiveUtc).SumAsync(x => (decimal?)x.AppliedAmount, ct) ?? 0m;
-
-        // Moves between the workshop's own accounts are left out so they are not counted as
-        // supplier spending.
-        var supplierPaymentsTotal = await db.SupplierPayments
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Method != "Traslado entre cuentas" &&
-                x.PaidAt >= fromUtc &&
-                x.PaidAt < toExclusiveUtc)
-            .SumAsync(x => (decimal?)x.Amount, ct) ?? 0m;
-
-        // Days are grouped by the UTC date of IssuedAt, not the local date, so near midnight an
-        // invoice can fall on a different day than the local calendar shows.
-        var invoiceDays = await db.Invoices
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Status != "Borrador" &&
-                x.Status != "Anulada" &&
-                x.IssuedAt >= fromUtc &&
-                x.IssuedAt < toExclusiveUtc)
-            .GroupBy(x => x.IssuedAt.Date)
-            .Select(g => new { Day = g.Key, Amount = g.Sum(x => x.TotalAmount) })
-            .ToListAsync(ct);
-
-        var paymentDays = await db.Payments
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Status == "Pagado" &&
-                x.PaidAt >= fromUtc &&
-                x.PaidAt < toExclusiveUtc)
-            .GroupBy(x => x.PaidAt.Date)
-            .Select(g => new { Day = g.Key, Amount = g.Sum(x => x.AppliedAmount) })
-            .ToListAsync(ct);
-
-        var expenseDays = await db.Expenses
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.IsActive &&
-                x.IncurredAt >= fromUtc &&
-                x.IncurredAt < toExclusiveUtc)
-            .GroupBy(x => x.IncurredAt.Date)
-            .Select(g => new { Day = g.Key, Amount = g.Sum(x => x.Amount) })
-            .ToListAsync(ct);
-
-        var supplierDays = await db.SupplierPayments
-            .AsNoTracking()
-            .Where(x =>
-                x.DeletedAt == null &&
-                x.Method != "Traslado entre cuentas" &&
-                x.PaidAt >= fromUtc &&
-                x.PaidAt < toExclusiveUtc)
-            .GroupBy(x => x.PaidAt.Date)
-            .Select(g => new { Day = g.Key, Amount = g.Sum(x => x.Amount) })
-            .ToListAsync(ct);
-
-        // Each day that has any invoice, payment, expense or supplier payment appears once, in
-        // date order; days with no movement at all are left out instead of shown as zero.
-        var dailyFinance = invoiceDays.Select(x => x.Day)
-            .Concat(paymentDays.Select(x => x.Day))
-            .Concat(expenseDays.Select(x => x.Day))
-            .Concat(supplierDays.Select(x => x.Day))
-            .Distinct()
+        // Only days with at least one movement appear. Days with no activity are absent, not zero
+        // rows.
+        var allDays = invoiceDays
+            .Select(x => x.Day)
+            .Union(paymentDays.Select(x => x.Day))
+            .Union(expenseDays.Select(x => x.Day))
+            .Union(supplierDays.Select(x => x.Day))
             .OrderBy(x => x)
-            .Select(d =>
+            .ToList();
+
+        summary.DailyFinance =
+            allDays.Select(day =>
             {
-                // A source with no rows on that day contributes 0 instead of failing the lookup.
-                var invoiced = invoiceDays.FirstOrDefault(x => x.Day == d)?.Amount ?? 0m;
-                var collected = paymentDays.FirstOrDefault(x => x.Day == d)?.Amount ?? 0m;
-                var expenses = expenseDays.FirstOrDefault(x => x.Day == d)?.Amount ?? 0m;
-                var suppliers = supplierDays.FirstOrDefault(x => x.Day == d)?.Amount ?? 0m;
-                // Net cash for the day counts only money collected, not money invoiced, so
-                // collected 500, expenses 120 and suppliers 80 give 300.
+                // Each lookup scans a list with at most one entry per day, so the work grows with
+                // the square of the number of active days. That is fine for report-sized ranges.
+                var invoice =
+                    invoiceDays.FirstOrDefault(
+                        x => x.Day == day);
+
+                var payment =
+                    paymentDays.FirstOrDefault(
+                        x => x.Day == day);
+
+                var expense =
+                    expenseDays.FirstOrDefault(
+                        x => x.Day == day);
+
+                var supplier =
+                    supplierDays.FirstOrDefault(
+                        x => x.Day == day);
+
+                // Daily outflow here is expenses plus supplier payments. Payroll is not included,
+                // so the daily net will not add up to NetOperatingCash when payroll was paid.
+                var operatingExpense =
+                    (expense?.Amount ?? 0)
+                    + (supplier?.Amount ?? 0);
+
                 return new ReportDailyFinanceItem(
-                    d.ToLocalTime().ToString("MM/dd/yyyy"),
-                    invoiced,
-                    collected,
-                    expenses,
-                    suppliers,
-                    collected - expenses - suppliers);
+                    day.ToString("MM/dd/yyyy"),
+                    invoice?.Amount ?? 0,
+                    payment?.Amount ?? 0,
+                    expense?.Amount ?? 0,
+                    supplier?.Amount ?? 0,
+                    (payment?.Amount ?? 0)
+                    - operatingExpense);
             })
             .ToList();
 
-        return new ReportSummary(
-            fromLocal.Date,
-            toLocal.Date,
-            totalSales,
-            PercentChange(totalSales, previousTotalSales),
-            receptionCount,
-            PercentChange(receptionCount, previousReceptionCount),
-            workOrderCount,
-            PercentChange(workOrderCount, previousWorkOrderCount),
-            paymentsTotal,
-            expensesTotal,
-            supplierPaymentsTotal,
-            paymentsTotal - expensesTotal - supplierPaymentsTotal,
-            receivableBalance,
-            overdueBalance,
-            statuses,
-            technicians,
-            parts,
-            laborServices,
-            technicianRevenue,
-            dailyFinance);
+        return summary;
     }
 
     private static decimal PercentChange(decimal current, decimal previous)

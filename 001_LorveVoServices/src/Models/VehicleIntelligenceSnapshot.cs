@@ -27,16 +27,6 @@ public sealed record VehicleIntelligenceSnapshot(
     IReadOnlyList<VehicleRecommendationItem> Recommendations,
     IReadOnlyList<VehicleHistoryItem> History);
 
-public sealed record VehicleRecommendationItem(
-    int Id,
-    string ServiceType,
-    string Status,
-    DateTime? DueDateLocal,
-    int? DueMileage,
-    string MileageAssessment,
-    int? WorkOrderId,
-    string WorkOrderNumber);
-
 /// <summary>
 /// Unlike the nullable dates elsewhere, DateLocal is required, so every history entry carries a
 /// date.
@@ -49,4 +39,4 @@ public sealed record VehicleHistoryItem(
     string Detail,
     string Status,
     int? Mileage,
-    decimal? Amount);
+    decimal? Amount = null);
