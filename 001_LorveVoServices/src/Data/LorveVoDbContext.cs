@@ -80,6 +80,32 @@ public class LorveVoDbContext : DbContext
         modelBuilder.Entity<Permission>().HasIndex(x => x.Code).IsUnique();
         modelBuilder.Entity<SystemNotification>().HasIndex(x => new { x.TargetUserId, x.NotificationKey }).IsUnique();
 
+        // Document numbers and master-data codes are unique; the services generate them.
+        modelBuilder.Entity<VehicleReception>().HasIndex(x => x.ReceptionNumber).IsUnique();
+        modelBuilder.Entity<VehicleInspection>().HasIndex(x => x.InspectionNumber).IsUnique();
+        modelBuilder.Entity<VehicleDiagnostic>().HasIndex(x => x.DiagnosticNumber).IsUnique();
+        modelBuilder.Entity<Quote>().HasIndex(x => x.QuoteNumber).IsUnique();
+        modelBuilder.Entity<WorkOrder>().HasIndex(x => x.WorkOrderNumber).IsUnique();
+        modelBuilder.Entity<Invoice>().HasIndex(x => x.InvoiceNumber).IsUnique();
+        modelBuilder.Entity<Payment>().HasIndex(x => x.PaymentNumber).IsUnique();
+        modelBuilder.Entity<CashSession>().HasIndex(x => x.SessionNumber).IsUnique();
+        modelBuilder.Entity<Expense>().HasIndex(x => x.ExpenseNumber).IsUnique();
+        modelBuilder.Entity<SupplierPayable>().HasIndex(x => x.PayableNumber).IsUnique();
+        modelBuilder.Entity<SupplierPayment>().HasIndex(x => x.PaymentNumber).IsUnique();
+        modelBuilder.Entity<PurchaseOrder>().HasIndex(x => x.PurchaseNumber).IsUnique();
+        modelBuilder.Entity<TechnicianPayrollPeriod>().HasIndex(x => x.PeriodNumber).IsUnique();
+        modelBuilder.Entity<VehicleDelivery>().HasIndex(x => x.DeliveryNumber).IsUnique();
+        modelBuilder.Entity<Warranty>().HasIndex(x => x.WarrantyNumber).IsUnique();
+        modelBuilder.Entity<QualityControlInspection>().HasIndex(x => x.QualityControlNumber).IsUnique();
+        modelBuilder.Entity<ServiceFollowUp>().HasIndex(x => x.FollowUpNumber).IsUnique();
+        modelBuilder.Entity<CrmCampaign>().HasIndex(x => x.CampaignNumber).IsUnique();
+        modelBuilder.Entity<ServiceAuthorization>().HasIndex(x => x.AuthorizationNumber).IsUnique();
+        modelBuilder.Entity<DocumentRecord>().HasIndex(x => x.DocumentNumber).IsUnique();
+        modelBuilder.Entity<InventoryItem>().HasIndex(x => x.Sku).IsUnique();
+        modelBuilder.Entity<Supplier>().HasIndex(x => x.Code).IsUnique();
+        modelBuilder.Entity<Technician>().HasIndex(x => x.Code).IsUnique();
+        modelBuilder.Entity<ServiceBay>().HasIndex(x => x.Code).IsUnique();
+
         modelBuilder.Entity<Customer>().Property(x => x.RowVersion).IsRowVersion();
         modelBuilder.Entity<Vehicle>().Property(x => x.RowVersion).IsRowVersion();
         modelBuilder.Entity<InventoryItem>().Property(x => x.RowVersion).IsRowVersion();
