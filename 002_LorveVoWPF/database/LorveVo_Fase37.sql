@@ -489,7 +489,7 @@ GO
 IF OBJECT_ID(N'dbo.DocumentRecords', N'U') IS NULL
 CREATE TABLE [DocumentRecords] (
     [Id] int NOT NULL IDENTITY,
-    [DocumentNumber] nvarchar(max) NOT NULL,
+    [DocumentNumber] nvarchar(450) NOT NULL,
     [Title] nvarchar(max) NOT NULL,
     [Category] nvarchar(max) NOT NULL,
     [OriginalFileName] nvarchar(max) NOT NULL,
@@ -707,7 +707,7 @@ IF OBJECT_ID(N'dbo.VehicleDiagnostics', N'U') IS NULL
 CREATE TABLE [VehicleDiagnostics] (
     [Id] int NOT NULL IDENTITY,
     [VehicleReceptionId] int NOT NULL,
-    [DiagnosticNumber] nvarchar(max) NOT NULL,
+    [DiagnosticNumber] nvarchar(450) NOT NULL,
     [StartedAtUtc] datetime2 NOT NULL,
     [Status] nvarchar(max) NOT NULL,
     [Severity] nvarchar(max) NOT NULL,
@@ -798,7 +798,7 @@ GO
 IF OBJECT_ID(N'dbo.ServiceAuthorizations', N'U') IS NULL
 CREATE TABLE [ServiceAuthorizations] (
     [Id] int NOT NULL IDENTITY,
-    [AuthorizationNumber] nvarchar(max) NOT NULL,
+    [AuthorizationNumber] nvarchar(450) NOT NULL,
     [Status] nvarchar(max) NOT NULL,
     [ExpiresAtUtc] datetime2 NULL,
     [IsActive] bit NOT NULL DEFAULT (1),
@@ -1003,6 +1003,10 @@ IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_DocumentRecords_Custo
     CREATE INDEX [IX_DocumentRecords_CustomerId] ON [DocumentRecords] ([CustomerId]);
 GO
 
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_DocumentRecords_DocumentNumber' AND object_id = OBJECT_ID(N'dbo.DocumentRecords'))
+    CREATE UNIQUE INDEX [IX_DocumentRecords_DocumentNumber] ON [DocumentRecords] ([DocumentNumber]);
+GO
+
 IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_DocumentRecords_VehicleId' AND object_id = OBJECT_ID(N'dbo.DocumentRecords'))
     CREATE INDEX [IX_DocumentRecords_VehicleId] ON [DocumentRecords] ([VehicleId]);
 GO
@@ -1127,6 +1131,10 @@ IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_Roles_Name' AND objec
     CREATE UNIQUE INDEX [IX_Roles_Name] ON [Roles] ([Name]);
 GO
 
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_ServiceAuthorizations_AuthorizationNumber' AND object_id = OBJECT_ID(N'dbo.ServiceAuthorizations'))
+    CREATE UNIQUE INDEX [IX_ServiceAuthorizations_AuthorizationNumber] ON [ServiceAuthorizations] ([AuthorizationNumber]);
+GO
+
 IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_ServiceAuthorizations_CustomerId' AND object_id = OBJECT_ID(N'dbo.ServiceAuthorizations'))
     CREATE INDEX [IX_ServiceAuthorizations_CustomerId] ON [ServiceAuthorizations] ([CustomerId]);
 GO
@@ -1172,7 +1180,7 @@ IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_SupplierPayments_Supp
 GO
 
 IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_Suppliers_Code' AND object_id = OBJECT_ID(N'dbo.Suppliers'))
-    CREATE UNIQUE INDEX [IX_Suppliers_Code] ON [Suppliers] ([Code]) WHERE [Code] <> N'';
+    CREATE UNIQUE INDEX [IX_Suppliers_Code] ON [Suppliers] ([Code]);
 GO
 
 IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_SystemNotifications_TargetUserId_NotificationKey' AND object_id = OBJECT_ID(N'dbo.SystemNotifications'))
@@ -1233,6 +1241,10 @@ GO
 
 IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_VehicleDiagnostics_DiagnosedByUserId' AND object_id = OBJECT_ID(N'dbo.VehicleDiagnostics'))
     CREATE INDEX [IX_VehicleDiagnostics_DiagnosedByUserId] ON [VehicleDiagnostics] ([DiagnosedByUserId]);
+GO
+
+IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_VehicleDiagnostics_DiagnosticNumber' AND object_id = OBJECT_ID(N'dbo.VehicleDiagnostics'))
+    CREATE UNIQUE INDEX [IX_VehicleDiagnostics_DiagnosticNumber] ON [VehicleDiagnostics] ([DiagnosticNumber]);
 GO
 
 IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE name = N'IX_VehicleDiagnostics_VehicleInspectionId' AND object_id = OBJECT_ID(N'dbo.VehicleDiagnostics'))
