@@ -82,6 +82,15 @@ public sealed class TestDb : IDisposable
         return workOrder;
     }
 
+    /// <summary>The repository root: the nearest folder above the test binaries holding LorveVo.slnx.</summary>
+    public static string RepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "LorveVo.slnx")))
+            dir = dir.Parent ?? throw new DirectoryNotFoundException("LorveVo.slnx no encontrado.");
+        return dir.FullName;
+    }
+
     public void Dispose() => _connection.Dispose();
 
     /// <summary>SQLite has no rowversion type: a random default fills the concurrency tokens.</summary>
