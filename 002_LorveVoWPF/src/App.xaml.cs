@@ -126,6 +126,9 @@ public partial class App : Application
             // throughout. Nulling the field afterwards keeps the catch blocks from closing it a
             // second time.
             login.Show();
+            // Until now App.xaml's OnExplicitShutdown kept the closing activation and setup dialogs
+            // from ending the program; from here closing the login or the main window ends it.
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
             StartupLog.Write("Login mostrado correctamente.");
             startup.Close();
             startup = null;
