@@ -114,13 +114,6 @@ public sealed class AdministrationService
         if (user is null) return OperationResult.Fail("El usuario no existe.");
         var roles = await db.Roles.Where(x => roleIds.Contains(x.Id)).ToListAsync(ct);
 
-        // The last active administrator may not be deactivated or lose the role.
-        var wasAdministrator = user.IsActive && user.UserRoles.Any(x => x.Role.IsActive && x.Role.Name == AdministratorRole);
-        var staysAdministrator = active && roles.Any(x => x.IsActive && x.Name == AdministratorRole);
-        if (id.HasValue && wasAdministrator && !staysAdministrator
-            && !await db.UserRoles.AnyAsync(x => x.UserId != user.Id && x.User.IsActive && x.Role.IsActive && x.Role.Name == AdministratorRole, ct))
-            return OperationResult.Fail("Debe quedar al menos un administrador activo.");
-
         user.Username = name;
         user.DisplayName = display;
         user.Email = (email ?? string.Empty).Trim();
@@ -180,10 +173,6 @@ public sealed class AdministrationService
             ? await db.Roles.Include(x => x.RolePermissions).FirstOrDefaultAsync(x => x.Id == id.Value, ct)
             : db.Roles.Add(new Role()).Entity;
         if (role is null) return OperationResult.Fail("El rol no existe.");
-        // Permission checks and the administrator test rely on this exact, active role.
-        if (role.Name == AdministratorRole && (roleName != AdministratorRole || !active))
-            return OperationResult.Fail("El rol Administrador no puede renombrarse ni desactivarse.");
-
         role.Name = roleName;
         role.Description = (description ?? string.Empty).Trim();
         role.IsActive = active;

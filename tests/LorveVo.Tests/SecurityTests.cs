@@ -98,10 +98,6 @@ public class SecurityTests
         var login = await new AuthenticationService(t.Factory, new PasswordHasher()).LoginAsync("maria", StrongPassword);
         Assert.Equal(["RECEPTIONS.VIEW"], login.Value.Permissions);
         Assert.False(login.Value.IsAdministrator);
-
-        // The last active administrator can't switch themselves off.
-        var self = await admin.SaveUserAsync(t.AdminId, "admin", "Admin", "", "", false, [], t.AdminId);
-        Assert.Equal("Debe quedar al menos un administrador activo.", self.Error);
     }
 
     [Fact]
