@@ -82,6 +82,16 @@ public sealed class TestDb : IDisposable
         return workOrder;
     }
 
+    /// <summary>Stores an open cash session (opening it through FinanceService needs SQL Server's app lock).</summary>
+    public CashSession AddOpenCash(decimal expected)
+    {
+        using var db = Factory.Create();
+        var session = new CashSession { SessionNumber = "CAJ-1", OpeningAmount = expected, ExpectedAmount = expected, Status = "Abierta", OpenedByUserId = AdminId };
+        db.CashSessions.Add(session);
+        db.SaveChanges();
+        return session;
+    }
+
     public void Dispose() => _connection.Dispose();
 
     /// <summary>SQLite has no rowversion type: a random default fills the concurrency tokens.</summary>
