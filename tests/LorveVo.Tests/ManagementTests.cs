@@ -123,7 +123,7 @@ public class ManagementTests
         Assert.Contains("obligatorios", blank.Error);
         Assert.True(added.Success, added.Error);
         var record = Assert.Single(await afterSales.SearchMaintenanceAsync("aceite"));
-        Assert.Equal(("ABC123", "Aceite 5W30", 56_000), (record.Plate, record.Description, record.NextMileage));
+        Assert.Equal(("ABC123", "Aceite 5W30", 56_000), (record.Plate, record.Description, record.NextServiceMileage));
     }
 
     [Fact]
