@@ -182,7 +182,7 @@ public sealed class FinanceService
         return OperationResult<int>.Ok(invoice.Id);
     }
 
-    public async Task<OperationResult> RegisterPaymentAsync(int invoiceId, decimal amount, string method, string reference, string notes, int userId, CancellationToken ct = default)
+    public async Task<OperationResult> RegisterPaymentAsync(int invoiceId, decimal amount, string? method, string? reference, string? notes, int userId, CancellationToken ct = default)
     {
         await ServicePermissionGuard.RequireAsync(_dbFactory, userId, "PAYMENTS.EDIT", ct);
         if (amount <= 0) return OperationResult.Fail("El monto debe ser mayor que cero.");

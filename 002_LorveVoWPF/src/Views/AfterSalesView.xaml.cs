@@ -116,5 +116,5 @@ public partial class AfterSalesView : UserControl
     /// <summary>
     /// Falls back to generic text when a failed result carries no error message.
     /// </summary>
-    private static void Warn(string t) => ModernDialog.Show(t ?? "Operación no completada.", "WELNETIX Solution", MessageBoxButton.OK, MessageBoxImage.Warning);
+    private static void Warn(string? t) => ModernDialog.Show(t ?? "Operación no completada.", "WELNETIX Solution", MessageBoxButton.OK, MessageBoxImage.Warning);
 }

@@ -92,7 +92,7 @@ namespace LorveVo.WPF.Views
             grid.RowDefinitions.Add(new());
             grid.RowDefinitions.Add(new() { Height = GridLength.Auto });
             // The list is known to be non-empty here, so index 0 preselects the first order.
-            var combo = new ComboBox { ItemsSource = orders, SelectedIndex = 0, Margin = new Thickness(0, 0, 0, 15) };
+            var combo = new ComboBox { ItemsSource = orders, DisplayMemberPath = "Display", SelectedIndex = 0, Margin = new Thickness(0, 0, 0, 15) };
             grid.Children.Add(combo);
             var btn = new Button { Content = "Crear factura", Width = 120, Height = 38, HorizontalAlignment = HorizontalAlignment.Right };
             Grid.SetRow(btn, 1);
