@@ -7,4 +7,7 @@ public static class StoragePaths
 
     /// <summary>Reception and inspection photos; entities keep paths relative to this folder.</summary>
     public static string MediaRoot => Path.Combine(DataRoot, "Media");
+
+    /// <summary>Document centre files; DocumentRecords keep paths relative to this folder.</summary>
+    public static string DocumentsRoot => Path.Combine(DataRoot, "Documents");
 }
