@@ -384,6 +384,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Walks up from an element to the nearest ancestor of type T, the element itself included;
+    /// content elements such as a Run are left through their logical parent.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T)
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+        return current as T;
+    }
+
+    /// <summary>
     /// Administrators pass every check. Otherwise any one listed permission is enough, and with no
     /// arguments only administrators pass.
     /// </summary>
