@@ -253,8 +253,10 @@ public sealed class AfterSalesService(DbContextFactory factory, AuditService aud
         db.QualityControlInspections.Add(inspection);
         // A failed inspection sets the order to "Control de calidad". It stays in
         // GetQualityControlWorkOrdersAsync for re-inspection and does not appear in the
-        // deliverable list. A pass sets "Completada", which makes the order eligible for delivery.
+        // deliverable list. A pass sets "Completada", which makes the order eligible for delivery,
+        // and stamps the completion time as WorkOrderService does, so payroll counts the order.
         wo.Status = passed ? "Completada" : "Control de calidad";
+        if (passed && wo.CompletedAtUtc is null) wo.CompletedAtUtc = DateTime.UtcNow;
         wo.QualityControlNotes = notes.Trim();
         wo.UpdatedAtUtc = DateTime.UtcNow;
         await db.SaveChangesAsync();
