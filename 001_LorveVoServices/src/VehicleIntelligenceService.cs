@@ -193,7 +193,7 @@ public sealed class VehicleIntelligenceService
         if (activeDiagnostic is not null && activeDiagnostic.Status != "Completado")
         {
             recommendations.Add(new VehicleRecommendationItem(
-                activeDiagnostic.Severity == "Crítico" ? "Urgente" : "Recomendado",
+                activeDiagnostic.Severity == "Urgente" ? "Urgente" : "Recomendado",
                 "Diagnóstico",
                 activeDiagnostic.DiagnosticNumber,
                 activeDiagnostic.RecommendedSolution,

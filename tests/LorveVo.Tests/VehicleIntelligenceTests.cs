@@ -44,6 +44,26 @@ public class VehicleIntelligenceTests
     }
 
     [Fact]
+    public async Task Open_urgent_diagnosis_is_an_urgent_recommendation()
+    {
+        using var t = new TestDb();
+        t.AddWorkOrder(plate: "DIA001");
+        int vehicleId;
+        using (var db = t.Db())
+        {
+            var reception = db.VehicleReceptions.Single();
+            vehicleId = reception.VehicleId;
+            // The diagnostic editor offers the severities "Normal" and "Urgente".
+            db.VehicleDiagnostics.Add(new VehicleDiagnostic { VehicleReceptionId = reception.Id, DiagnosticNumber = "DIA-1", StartedAtUtc = DateTime.UtcNow, Status = "En proceso", Severity = "Urgente", RecommendedSolution = "Cambiar bomba de agua", DiagnosedByUserId = t.AdminId });
+            db.SaveChanges();
+        }
+
+        var s = (await new VehicleIntelligenceService(t.Factory).GetSnapshotAsync(vehicleId))!;
+        var recommendation = Assert.Single(s.Recommendations);
+        Assert.Equal(("Urgente", "Diagnóstico", "Atención inmediata"), (recommendation.Priority, recommendation.Source, s.HealthStatus));
+    }
+
+    [Fact]
     public async Task Vehicle_without_history_is_up_to_date_and_an_inactive_one_has_no_snapshot()
     {
         using var t = new TestDb();
