@@ -1589,6 +1589,7 @@ USING (VALUES
     (N'DOCUMENTS.VIEW', N'Ver documentos'),
     (N'ENVIRONMENT.DIAGNOSTICS', N'Diagnosticar entorno'),
     (N'EXPENSES.EDIT', N'Editar gastos'),
+    (N'FINANCE.CONTROL.VIEW', N'Ver control financiero'),
     (N'FINANCE.VIEW', N'Ver finanzas'),
     (N'FOLLOWUP.EDIT', N'Editar seguimientos'),
     (N'FOLLOWUP.VIEW', N'Ver seguimientos'),

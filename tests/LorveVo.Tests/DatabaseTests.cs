@@ -42,7 +42,7 @@ public class DatabaseTests
     {
         var codes = new[] { "001_LorveVoServices/src", "002_LorveVoWPF/src" }
             .SelectMany(d => Directory.EnumerateFiles(Path.Combine(TestDb.RepoRoot(), d), "*.cs", SearchOption.AllDirectories))
-            .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"([A-Z][A-Z_]*\\.[A-Z][A-Z_]*)\"").Select(m => m.Groups[1].Value))
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"([A-Z][A-Z_]*(?:\\.[A-Z][A-Z_]*)+)\"").Select(m => m.Groups[1].Value))
             .Distinct().ToList();
 
         Assert.Contains("BACKUP.RESTORE", codes);
