@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using LorveVo.Data;
+using LorveVo.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
@@ -62,5 +63,17 @@ public class DatabaseTests
         Assert.Contains("script", missingScript.Error);
         Assert.False(noDatabase.Success);
         Assert.Contains("Database", noDatabase.Error);
+    }
+
+    [Fact]
+    public async Task Go_live_validation_without_a_database_ends_at_one_blocking_error()
+    {
+        var unreachable = new DbContextOptionsBuilder<LorveVoDbContext>().UseSqlite("Data Source=/nonexistent/lorvevo.db;Mode=ReadOnly").Options;
+
+        var report = await new ProductionValidationService(new DbContextFactory(unreachable)).RunAsync();
+
+        var item = Assert.Single(report.Items);
+        Assert.Equal(("Conexión SQL Server", "ERROR", true), (item.Check, item.Status, item.IsBlocking));
+        Assert.False(report.ReadyForProduction);
     }
 }
