@@ -11,7 +11,6 @@ public partial class PayrollView : UserControl
 {
     private readonly PayrollService _service;
     private readonly AuthenticatedUser _user;
-    private CancellationTokenSource? _cts;
 
     public PayrollView(PayrollService service, AuthenticatedUser user)
     {
@@ -40,22 +39,12 @@ public partial class PayrollView : UserControl
 
     private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (!IsLoaded) return;
-        _cts?.Cancel();
-        _cts = new CancellationTokenSource();
-        try
-        {
-            await Task.Delay(250, _cts.Token);
-            PeriodsGrid.ItemsSource = await _service.SearchPeriodsAsync(SearchBox.Text, _cts.Token);
-        }
-        catch (OperationCanceledException) { }
+        if (IsLoaded) PeriodsGrid.ItemsSource = await _service.SearchPeriodsAsync(SearchBox.Text);
     }
 
     private async void Preview_Click(object sender, RoutedEventArgs e)
     {
-        var rows = await _service.PreviewAsync(FromPicker.SelectedDate ?? DateTime.Today, ToPicker.SelectedDate ?? DateTime.Today);
-        PreviewGrid.ItemsSource = rows;
-        PreviewTotalText.Text = $"Técnicos: {rows.Count} · Base: {rows.Sum(x => x.BasePay):C} · Comisión: {rows.Sum(x => x.CommissionAmount):C} · Total: {rows.Sum(x => x.TotalPay):C}";
+        PreviewGrid.ItemsSource = await _service.PreviewAsync(FromPicker.SelectedDate ?? DateTime.Today, ToPicker.SelectedDate ?? DateTime.Today);
     }
 
     private async void NewPeriod_Click(object sender, RoutedEventArgs e)

@@ -12,7 +12,6 @@ public partial class QuotesView : UserControl
 {
     private readonly QuoteService _service;
     private readonly AuthenticatedUser _user;
-    private CancellationTokenSource? _searchCts;
 
     public QuotesView(QuoteService service, AuthenticatedUser user)
     {
@@ -26,17 +25,7 @@ public partial class QuotesView : UserControl
 
     private async void Refresh_Click(object sender, RoutedEventArgs e) => await LoadAsync();
 
-    private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
-    {
-        _searchCts?.Cancel();
-        _searchCts = new CancellationTokenSource();
-        try
-        {
-            await Task.Delay(250, _searchCts.Token);
-            QuoteGrid.ItemsSource = await _service.SearchAsync(SearchBox.Text, _searchCts.Token);
-        }
-        catch (OperationCanceledException) { }
-    }
+    private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e) { if (IsLoaded) await LoadAsync(); }
 
     private async void New_Click(object sender, RoutedEventArgs e)
     {
@@ -58,11 +47,7 @@ public partial class QuotesView : UserControl
         await LoadAsync();
     }
 
-    private async void Open_Click(object sender, RoutedEventArgs e) => await OpenSelectedAsync();
-
-    private async void QuoteGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e) => await OpenSelectedAsync();
-
-    private async Task OpenSelectedAsync()
+    private async void QuoteGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (QuoteGrid.SelectedItem is not QuoteListItem row) return;
         await OpenEditorAsync(row.Id);

@@ -13,7 +13,6 @@ public partial class ReceptionsView : UserControl
     private readonly ReceptionService _service;
     private readonly VehicleService _vehicleService;
     private readonly AuthenticatedUser _user;
-    private CancellationTokenSource? _searchCts;
 
     public ReceptionsView(ReceptionService service, VehicleService vehicleService, AuthenticatedUser user)
     {
@@ -30,17 +29,7 @@ public partial class ReceptionsView : UserControl
 
     private async void Refresh_Click(object sender, RoutedEventArgs e) => await LoadAsync();
 
-    private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
-    {
-        _searchCts?.Cancel();
-        _searchCts = new CancellationTokenSource();
-        try
-        {
-            await Task.Delay(250, _searchCts.Token);
-            ReceptionGrid.ItemsSource = await _service.SearchAsync(SearchBox.Text, _searchCts.Token);
-        }
-        catch (OperationCanceledException) { }
-    }
+    private async void SearchBox_TextChanged(object sender, TextChangedEventArgs e) { if (IsLoaded) await LoadAsync(); }
 
     private async void New_Click(object sender, RoutedEventArgs e)
     {
@@ -64,11 +53,7 @@ public partial class ReceptionsView : UserControl
         await LoadAsync();
     }
 
-    private async void Detail_Click(object sender, RoutedEventArgs e) => await OpenDetailAsync();
-
-    private async void ReceptionGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e) => await OpenDetailAsync();
-
-    private async Task OpenDetailAsync()
+    private async void ReceptionGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (ReceptionGrid.SelectedItem is not VehicleReceptionListItem row) return;
         var reception = await _service.GetAsync(row.Id);
