@@ -8,11 +8,10 @@ public partial class FollowUpDialog : Window
     public FollowUpDialog()
     {
         InitializeComponent();
-        ScheduledPicker.SelectedDate = DateTime.Today.AddDays(1);
     }
 
     /// <summary>
-    /// A cleared picker counts as today.
+    /// An empty picker counts as today.
     /// </summary>
     public DateTime Scheduled => ScheduledPicker.SelectedDate ?? DateTime.Today;
     public string Channel => (ChannelBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Teléfono";

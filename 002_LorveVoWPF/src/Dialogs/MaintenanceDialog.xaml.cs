@@ -20,13 +20,5 @@ public partial class MaintenanceDialog : Window
     public int? NextMileage => int.TryParse(NextMileageBox.Text, out var value) ? value : null;
     public string Notes => NotesBox.Text.Trim();
 
-    private void Save_Click(object sender, RoutedEventArgs e)
-    {
-        if (ServiceType.Length == 0 || Description.Length == 0)
-        {
-            ModernDialog.Show("Servicio y descripción son obligatorios.", "LorveVo", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        DialogResult = true;
-    }
+    private void Save_Click(object sender, RoutedEventArgs e) => DialogResult = true;
 }
