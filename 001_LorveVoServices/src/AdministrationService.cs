@@ -239,7 +239,7 @@ public sealed class AdministrationService
             q = q.Where(x => x.Log.Action.Contains(term) || x.Log.EntityName.Contains(term) || (x.Log.EntityId != null && x.Log.EntityId.Contains(term))
                 || (x.Log.Details != null && x.Log.Details.Contains(term)) || x.Log.MachineName.Contains(term) || (x.Username != null && x.Username.Contains(term)));
         var rows = await q.OrderByDescending(x => x.Log.CreatedAtUtc).ThenByDescending(x => x.Log.Id).Take(500).ToListAsync(ct);
-        return rows.Select(x => new AuditLogListItem(x.Log.Id, x.Log.CreatedAtUtc.ToLocalTime(), x.Username ?? "—",
+        return rows.Select(x => new AuditLogListItem(x.Log.CreatedAtUtc.ToLocalTime(), x.Username ?? "—",
             x.Log.Action, x.Log.EntityName, x.Log.EntityId, x.Log.Details, x.Log.MachineName)).ToList();
     }
 

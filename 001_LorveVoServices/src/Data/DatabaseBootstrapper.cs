@@ -84,7 +84,7 @@ public sealed class DatabaseBootstrapper
         }
     }
 
-    internal static List<string> SplitBatches(string script)
+    private static List<string> SplitBatches(string script)
     {
         var batches = new List<string>();
         var current = new System.Text.StringBuilder();

@@ -28,4 +28,4 @@ public sealed class SettingItem
     public string Value { get; set; } = string.Empty;
 }
 
-public sealed record AuditLogListItem(int Id, DateTime CreatedLocal, string User, string Action, string EntityName, string? EntityId, string? Details, string MachineName);
+public sealed record AuditLogListItem(DateTime CreatedLocal, string User, string Action, string EntityName, string? EntityId, string? Details, string MachineName);

@@ -5,7 +5,7 @@ namespace LorveVo.Security;
 /// <summary>Salted PBKDF2 (SHA-256) password hashes, stored as Base64 with their iteration count.</summary>
 public sealed class PasswordHasher
 {
-    public const int DefaultIterations = 210_000;
+    private const int DefaultIterations = 210_000;
     private const int SaltBytes = 16;
     private const int HashBytes = 32;
 

@@ -16,7 +16,7 @@ public sealed record PasswordEvaluation(PasswordStrength Strength, bool IsValid,
 /// </summary>
 public static class PasswordPolicy
 {
-    public const int MinimumLength = 10;
+    private const int MinimumLength = 10;
 
     public static PasswordEvaluation Evaluate(string? password)
     {
