@@ -39,7 +39,7 @@ public sealed class BackupService
         _auditService = auditService;
     }
 
-    public string GetDefaultBackupFolder() => Path.Combine(StoragePaths.DataRoot, "Backups");
+    public string GetDefaultBackupFolder() => Path.Combine(ProductionSupportService.ProductDataDirectory, "Backups");
 
     /// <summary>A failed connection is reported as CanConnect = false rather than thrown.</summary>
     public async Task<DatabaseDiagnosticResult> RunDiagnosticsAsync(CancellationToken ct = default)

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using LorveVo.Data;
-using LorveVo.Shared;
 using Microsoft.EntityFrameworkCore;
 
 namespace LorveVo.Services;
@@ -40,17 +39,17 @@ public sealed class EnvironmentDiagnosticService
 
         try
         {
-            Directory.CreateDirectory(StoragePaths.DataRoot);
-            var probe = Path.Combine(StoragePaths.DataRoot, $".escritura_{Guid.NewGuid():N}.tmp");
+            Directory.CreateDirectory(ProductionSupportService.ProductDataDirectory);
+            var probe = Path.Combine(ProductionSupportService.ProductDataDirectory, $".escritura_{Guid.NewGuid():N}.tmp");
             await File.WriteAllTextAsync(probe, "ok", ct);
             File.Delete(probe);
-            Add("Archivos", "Carpeta de datos", true, StoragePaths.DataRoot);
-            var free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(StoragePaths.DataRoot))!).AvailableFreeSpace;
+            Add("Archivos", "Carpeta de datos", true, ProductionSupportService.ProductDataDirectory);
+            var free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(ProductionSupportService.ProductDataDirectory))!).AvailableFreeSpace;
             Add("Archivos", "Espacio libre en disco", free >= MinimumFreeBytes, $"{free / 1024d / 1024d / 1024d:N2} GB libres.", "ADVERTENCIA");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Add("Archivos", "Carpeta de datos", false, $"{StoragePaths.DataRoot}: {ex.Message}");
+            Add("Archivos", "Carpeta de datos", false, $"{ProductionSupportService.ProductDataDirectory}: {ex.Message}");
         }
 
         var script = Path.Combine(AppContext.BaseDirectory, "database", "LorveVo_Fase37.sql");

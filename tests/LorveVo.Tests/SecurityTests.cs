@@ -24,7 +24,7 @@ public class SecurityTests
         Assert.False(license.Evaluate().IsAllowed);
 
         // An activation file written by hand for this machine is re-validated and refused.
-        var path = Path.Combine(StoragePaths.DataRoot, "License", "activation.json");
+        var path = Path.Combine(ProductionSupportService.ProductDataDirectory, "License", "activation.json");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, $$"""{"Serial":"ABCD-1234-EFGH-5678","MachineId":"{{evaluation.MachineId}}","ActivatedUtc":"2026-01-01T00:00:00Z"}""");
         try

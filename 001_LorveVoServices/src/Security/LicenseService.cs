@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using LorveVo.Shared;
+using LorveVo.Services;
 using Microsoft.Win32;
 
 namespace LorveVo.Security;
@@ -37,7 +37,7 @@ public sealed class LicenseService
 {
     private readonly OfficialSerialValidatorAdapter _validator;
     private readonly string _machineId = ComputeMachineId();
-    private static readonly string ActivationPath = Path.Combine(StoragePaths.DataRoot, "License", "activation.json");
+    private static readonly string ActivationPath = Path.Combine(ProductionSupportService.ProductDataDirectory, "License", "activation.json");
 
     public LicenseService(OfficialSerialValidatorAdapter validator)
     {
