@@ -96,7 +96,7 @@ public sealed class BackupService
         {
             await using (var cn = await OpenAsync("master", ct))
                 await BackupDatabaseAsync(cn, databaseName, bakPath, ct);
-            var inner = await VerifyBackupAsync(bakPath, ct);
+            var sha = await HashFileAsync(bakPath, ct);
             using (var zip = ZipFile.Open(packagePath, ZipArchiveMode.Create))
             {
                 zip.CreateEntryFromFile(bakPath, DatabaseEntry);
@@ -104,7 +104,7 @@ public sealed class BackupService
                     foreach (var file in Directory.EnumerateFiles(StoragePaths.MediaRoot, "*", SearchOption.AllDirectories))
                         zip.CreateEntryFromFile(file, MediaEntryPrefix + Path.GetRelativePath(StoragePaths.MediaRoot, file).Replace('\\', '/'));
                 await using var manifest = zip.CreateEntry(ManifestEntry).Open();
-                await JsonSerializer.SerializeAsync(manifest, new PackageManifest(databaseName, DateTime.UtcNow, inner.Sha256), cancellationToken: ct);
+                await JsonSerializer.SerializeAsync(manifest, new PackageManifest(databaseName, DateTime.UtcNow, sha), cancellationToken: ct);
             }
         }
         catch
