@@ -194,7 +194,7 @@ public sealed class CustomerAuthorizationService
             return OperationResult.Fail("La autorización ya tiene una decisión registrada.");
         if (entity.ExpiresAtUtc is not null && entity.ExpiresAtUtc < DateTime.UtcNow)
             return OperationResult.Fail("La autorización está vencida. Regenere el código o solicite una nueva.");
-        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Hash((approvalCode ?? string.Empty).Trim())), Encoding.ASCII.GetBytes(entity.ApprovalCodeHash)))
+        if (Hash((approvalCode ?? string.Empty).Trim()) != entity.ApprovalCodeHash)
             return OperationResult.Fail("El código de autorización no es válido.");
 
         var now = DateTime.UtcNow;
