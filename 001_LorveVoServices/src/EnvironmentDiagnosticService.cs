@@ -15,11 +15,10 @@ public sealed class EnvironmentDiagnosticResult
     public string Database { get; init; } = "";
 }
 
-/// <summary>Checks the machine, the program's folders and the SQL Server connection. Ready when no check is an ERROR.</summary>
+/// <summary>Checks the program's folders and the SQL Server connection. Ready when no check is an ERROR.</summary>
 public sealed class EnvironmentDiagnosticService
 {
     private const string RequiredSchemaVersion = "37.1";
-    private const long MinimumFreeBytes = 1024L * 1024L * 1024L;
     private readonly DbContextFactory _dbFactory;
 
     public EnvironmentDiagnosticService(DbContextFactory dbFactory)
@@ -30,12 +29,8 @@ public sealed class EnvironmentDiagnosticService
     public async Task<EnvironmentDiagnosticResult> RunAsync(CancellationToken ct = default)
     {
         var checks = new List<ProductionValidationItem>();
-        void Add(string area, string check, bool ok, string detail, string failStatus = "ERROR")
-            => checks.Add(new ProductionValidationItem { Area = area, Check = check, Status = ok ? "OK" : failStatus, Detail = detail, IsBlocking = !ok && failStatus == "ERROR" });
-
-        var windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
-        Add("Equipo", "Sistema operativo", windows, RuntimeInformation.OSDescription + (windows ? "" : " · el programa está hecho para Windows."), "ADVERTENCIA");
-        Add("Equipo", "Proceso de 64 bits", Environment.Is64BitProcess, Environment.Is64BitProcess ? "Proceso de 64 bits." : "El proceso se ejecuta en 32 bits.", "ADVERTENCIA");
+        void Add(string area, string check, bool ok, string detail)
+            => checks.Add(new ProductionValidationItem { Area = area, Check = check, Status = ok ? "OK" : "ERROR", Detail = detail, IsBlocking = !ok });
 
         try
         {
@@ -44,8 +39,6 @@ public sealed class EnvironmentDiagnosticService
             await File.WriteAllTextAsync(probe, "ok", ct);
             File.Delete(probe);
             Add("Archivos", "Carpeta de datos", true, ProductionSupportService.ProductDataDirectory);
-            var free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(ProductionSupportService.ProductDataDirectory))!).AvailableFreeSpace;
-            Add("Archivos", "Espacio libre en disco", free >= MinimumFreeBytes, $"{free / 1024d / 1024d / 1024d:N2} GB libres.", "ADVERTENCIA");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
