@@ -202,7 +202,7 @@ public sealed class AdministrationService
     {
         await ServicePermissionGuard.RequireAsync(_dbFactory, userId, "SETTINGS.EDIT", ct);
         var values = settings.Where(x => SettingKeys.Any(k => k.Key == x.Key))
-            .GroupBy(x => x.Key).ToDictionary(g => g.Key, g => (g.Last().Value ?? string.Empty).Trim());
+            .ToDictionary(x => x.Key, x => (x.Value ?? string.Empty).Trim());
         var keys = values.Keys.ToArray();
         await using var db = _dbFactory.Create();
         var stored = await db.SystemSettings.Where(x => keys.Contains(x.Key)).ToDictionaryAsync(x => x.Key, ct);

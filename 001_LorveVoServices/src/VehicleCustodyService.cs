@@ -70,8 +70,8 @@ public sealed class VehicleCustodyService
         var open = db.VehicleCustodyRecords.AsNoTracking().Where(x => x.IsActive && x.ReleasedAtUtc == null);
         return new VehicleCustodySummary(
             await open.CountAsync(cancellationToken),
-            await open.CountAsync(x => x.KeyTag.Trim() != "", cancellationToken),
-            await open.CountAsync(x => x.ParkingSpot.Trim() == "", cancellationToken),
+            await open.CountAsync(x => x.KeyTag != "", cancellationToken),
+            await open.CountAsync(x => x.ParkingSpot == "", cancellationToken),
             await db.VehicleCustodyRecords.CountAsync(x => x.IsActive && x.ReceivedAtUtc >= todayUtc, cancellationToken));
     }
 
