@@ -202,7 +202,7 @@ public sealed class AdministrationService
     {
         await ServicePermissionGuard.RequireAsync(_dbFactory, userId, "SETTINGS.EDIT", ct);
         var values = settings.Where(x => SettingKeys.Any(k => k.Key == x.Key))
-            .GroupBy(x => x.Key).ToDictionary(g => g.Key, g => (g.Last().Value ?? string.Empty).Trim());
+            .ToDictionary(x => x.Key, x => (x.Value ?? string.Empty).Trim());
         var keys = values.Keys.ToArray();
         await using var db = _dbFactory.Create();
         var stored = await db.SystemSettings.Where(x => keys.Contains(x.Key)).ToDictionaryAsync(x => x.Key, ct);
@@ -239,7 +239,7 @@ public sealed class AdministrationService
             q = q.Where(x => x.Log.Action.Contains(term) || x.Log.EntityName.Contains(term) || (x.Log.EntityId != null && x.Log.EntityId.Contains(term))
                 || (x.Log.Details != null && x.Log.Details.Contains(term)) || x.Log.MachineName.Contains(term) || (x.Username != null && x.Username.Contains(term)));
         var rows = await q.OrderByDescending(x => x.Log.CreatedAtUtc).ThenByDescending(x => x.Log.Id).Take(500).ToListAsync(ct);
-        return rows.Select(x => new AuditLogListItem(x.Log.Id, x.Log.CreatedAtUtc.ToLocalTime(), x.Username ?? "—",
+        return rows.Select(x => new AuditLogListItem(x.Log.CreatedAtUtc.ToLocalTime(), x.Username ?? "—",
             x.Log.Action, x.Log.EntityName, x.Log.EntityId, x.Log.Details, x.Log.MachineName)).ToList();
     }
 

@@ -39,7 +39,7 @@ public sealed class BackupService
         _auditService = auditService;
     }
 
-    public string GetDefaultBackupFolder() => Path.Combine(StoragePaths.DataRoot, "Backups");
+    public string GetDefaultBackupFolder() => Path.Combine(ProductionSupportService.ProductDataDirectory, "Backups");
 
     /// <summary>A failed connection is reported as CanConnect = false rather than thrown.</summary>
     public async Task<DatabaseDiagnosticResult> RunDiagnosticsAsync(CancellationToken ct = default)
@@ -96,7 +96,7 @@ public sealed class BackupService
         {
             await using (var cn = await OpenAsync("master", ct))
                 await BackupDatabaseAsync(cn, databaseName, bakPath, ct);
-            var inner = await VerifyBackupAsync(bakPath, ct);
+            var sha = await HashFileAsync(bakPath, ct);
             using (var zip = ZipFile.Open(packagePath, ZipArchiveMode.Create))
             {
                 zip.CreateEntryFromFile(bakPath, DatabaseEntry);
@@ -104,7 +104,7 @@ public sealed class BackupService
                     foreach (var file in Directory.EnumerateFiles(StoragePaths.MediaRoot, "*", SearchOption.AllDirectories))
                         zip.CreateEntryFromFile(file, MediaEntryPrefix + Path.GetRelativePath(StoragePaths.MediaRoot, file).Replace('\\', '/'));
                 await using var manifest = zip.CreateEntry(ManifestEntry).Open();
-                await JsonSerializer.SerializeAsync(manifest, new PackageManifest(databaseName, DateTime.UtcNow, inner.Sha256), cancellationToken: ct);
+                await JsonSerializer.SerializeAsync(manifest, new PackageManifest(databaseName, DateTime.UtcNow, sha), cancellationToken: ct);
             }
         }
         catch
@@ -273,13 +273,10 @@ public sealed class BackupService
         try
         {
             var result = await RestoreBackupAsync(extracted, userId, ct);
-            var mediaRoot = Path.GetFullPath(StoragePaths.MediaRoot);
             using var zip = ZipFile.OpenRead(path);
             foreach (var entry in zip.Entries.Where(e => e.FullName.StartsWith(MediaEntryPrefix, StringComparison.Ordinal) && e.Name.Length > 0))
             {
-                var target = Path.GetFullPath(Path.Combine(mediaRoot, entry.FullName[MediaEntryPrefix.Length..]));
-                if (!target.StartsWith(mediaRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-                    continue;
+                var target = Path.Combine(StoragePaths.MediaRoot, entry.FullName[MediaEntryPrefix.Length..]);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 entry.ExtractToFile(target, overwrite: true);
             }

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using LorveVo.Data;
-using LorveVo.Shared;
 using Microsoft.EntityFrameworkCore;
 
 namespace LorveVo.Services;
@@ -16,11 +15,10 @@ public sealed class EnvironmentDiagnosticResult
     public string Database { get; init; } = "";
 }
 
-/// <summary>Checks the machine, the program's folders and the SQL Server connection. Ready when no check is an ERROR.</summary>
+/// <summary>Checks the program's folders and the SQL Server connection. Ready when no check is an ERROR.</summary>
 public sealed class EnvironmentDiagnosticService
 {
     private const string RequiredSchemaVersion = "37.1";
-    private const long MinimumFreeBytes = 1024L * 1024L * 1024L;
     private readonly DbContextFactory _dbFactory;
 
     public EnvironmentDiagnosticService(DbContextFactory dbFactory)
@@ -31,26 +29,20 @@ public sealed class EnvironmentDiagnosticService
     public async Task<EnvironmentDiagnosticResult> RunAsync(CancellationToken ct = default)
     {
         var checks = new List<ProductionValidationItem>();
-        void Add(string area, string check, bool ok, string detail, string failStatus = "ERROR")
-            => checks.Add(new ProductionValidationItem { Area = area, Check = check, Status = ok ? "OK" : failStatus, Detail = detail, IsBlocking = !ok && failStatus == "ERROR" });
-
-        var windows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
-        Add("Equipo", "Sistema operativo", windows, RuntimeInformation.OSDescription + (windows ? "" : " · el programa está hecho para Windows."), "ADVERTENCIA");
-        Add("Equipo", "Proceso de 64 bits", Environment.Is64BitProcess, Environment.Is64BitProcess ? "Proceso de 64 bits." : "El proceso se ejecuta en 32 bits.", "ADVERTENCIA");
+        void Add(string area, string check, bool ok, string detail)
+            => checks.Add(new ProductionValidationItem { Area = area, Check = check, Status = ok ? "OK" : "ERROR", Detail = detail, IsBlocking = !ok });
 
         try
         {
-            Directory.CreateDirectory(StoragePaths.DataRoot);
-            var probe = Path.Combine(StoragePaths.DataRoot, $".escritura_{Guid.NewGuid():N}.tmp");
+            Directory.CreateDirectory(ProductionSupportService.ProductDataDirectory);
+            var probe = Path.Combine(ProductionSupportService.ProductDataDirectory, $".escritura_{Guid.NewGuid():N}.tmp");
             await File.WriteAllTextAsync(probe, "ok", ct);
             File.Delete(probe);
-            Add("Archivos", "Carpeta de datos", true, StoragePaths.DataRoot);
-            var free = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(StoragePaths.DataRoot))!).AvailableFreeSpace;
-            Add("Archivos", "Espacio libre en disco", free >= MinimumFreeBytes, $"{free / 1024d / 1024d / 1024d:N2} GB libres.", "ADVERTENCIA");
+            Add("Archivos", "Carpeta de datos", true, ProductionSupportService.ProductDataDirectory);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            Add("Archivos", "Carpeta de datos", false, $"{StoragePaths.DataRoot}: {ex.Message}");
+            Add("Archivos", "Carpeta de datos", false, $"{ProductionSupportService.ProductDataDirectory}: {ex.Message}");
         }
 
         var script = Path.Combine(AppContext.BaseDirectory, "database", "LorveVo_Fase37.sql");
