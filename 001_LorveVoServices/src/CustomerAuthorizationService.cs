@@ -156,13 +156,14 @@ public sealed class CustomerAuthorizationService
         return OperationResult<AuthorizationCreationResult>.Ok(new AuthorizationCreationResult(entity.Id, entity.AuthorizationNumber, code));
     }
 
-    /// <summary>Replaces the code of a pending authorization; the previous code stops matching.</summary>
+    /// <summary>Replaces the code of a pending authorization; the previous code stops matching and the
+    /// expiry is taken again from the quote's current validity.</summary>
     public async Task<OperationResult<AuthorizationCreationResult>> RegenerateCodeAsync(int authorizationId, int userId, CancellationToken cancellationToken = default)
     {
         await ServicePermissionGuard.RequireAsync(_dbFactory, userId, "CUSTOMER_APPROVAL.EDIT", cancellationToken);
 
         await using var db = _dbFactory.Create();
-        var entity = await db.ServiceAuthorizations.FirstOrDefaultAsync(x => x.Id == authorizationId && x.IsActive, cancellationToken);
+        var entity = await db.ServiceAuthorizations.Include(x => x.Quote).FirstOrDefaultAsync(x => x.Id == authorizationId && x.IsActive, cancellationToken);
         if (entity is null)
             return OperationResult<AuthorizationCreationResult>.Fail("Autorización no encontrada.");
         if (entity.Status != "Pendiente")
@@ -170,6 +171,7 @@ public sealed class CustomerAuthorizationService
 
         var code = NewCode();
         SetCode(entity, code);
+        entity.ExpiresAtUtc = entity.Quote.ValidUntilUtc;
         entity.UpdatedAtUtc = DateTime.UtcNow;
         await db.SaveChangesAsync(cancellationToken);
         await _auditService.WriteAsync(userId, "REGENERATE_CODE", nameof(ServiceAuthorization), entity.Id.ToString(), entity.AuthorizationNumber, cancellationToken);

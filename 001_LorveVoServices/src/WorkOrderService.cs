@@ -235,9 +235,15 @@ public sealed class WorkOrderService
         if (newStatus == "Completada" && order.CompletedAtUtc is null)
             order.CompletedAtUtc = DateTime.UtcNow;
 
-        // The reception follows the order's status, except that a completed order shows the
-        // vehicle as ready for delivery.
-        order.VehicleReception.Status = newStatus == "Completada" ? "Listo para entregar" : newStatus;
+        // The reception follows the order's status in the reception's own words: a completed order
+        // shows the vehicle as ready for delivery.
+        order.VehicleReception.Status = newStatus switch
+        {
+            "Completada" => "Listo para entregar",
+            "Entregada" => "Entregado",
+            "Cancelada" => "Cancelado",
+            _ => newStatus
+        };
         order.UpdatedAtUtc = DateTime.UtcNow;
 
         // The previous bay is freed only when the bay changes or is cleared. A kept bay is updated

@@ -139,7 +139,11 @@ public class OperationsScreensTests
         // An unknown status is read as "Pendiente", which a completed order cannot go back to.
         Assert.False((await Save("Terminada")).Success);
         Assert.True((await Save("Entregada")).Success);
+        Assert.Equal("Entregado", (await service.GetAsync(order.Id))!.VehicleReception.Status);
         Assert.False((await Save("Cancelada")).Success);
+        var other = t.AddWorkOrder(plate: "WO2");
+        Assert.True((await service.SaveAsync(other.Id, null, null, null, "Cancelada", "Alta", null, null, null, t.AdminId)).Success);
+        Assert.Equal("Cancelado", (await service.GetAsync(other.Id))!.VehicleReception.Status);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.SaveAsync(order.Id, null, null, null, "Entregada", "Alta", null, null, null, t.ClerkId));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => service.CreateFromApprovedQuoteAsync(order.QuoteId, t.ClerkId));
     }

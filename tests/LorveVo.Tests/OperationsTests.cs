@@ -149,7 +149,7 @@ public class OperationsTests
         int authorizationId, quoteId;
         using (var db = t.Db())
         {
-            var quote = new Quote { VehicleReceptionId = reception.Id, QuoteNumber = "COT-1", QuoteDateUtc = DateTime.UtcNow, ValidUntilUtc = DateTime.UtcNow.AddDays(15), Status = "Enviada", TotalAmount = 80m, CreatedByUserId = t.AdminId };
+            var quote = new Quote { VehicleReceptionId = reception.Id, QuoteNumber = "COT-1", QuoteDateUtc = DateTime.UtcNow, ValidUntilUtc = DateTime.UtcNow.AddDays(-1), Status = "Enviada", TotalAmount = 80m, CreatedByUserId = t.AdminId };
             quote.Items.Add(new QuoteItem { ItemType = "Mano de obra", Code = "SRV-1", Description = "Frenos", Quantity = 1, UnitPrice = 80m, LineTotal = 80m });
             db.Quotes.Add(quote);
             db.SaveChanges();
@@ -163,7 +163,15 @@ public class OperationsTests
 
         Assert.Empty(await service.GetQuoteCandidatesAsync(""));
         Assert.Contains("AUT-1", (await service.CreateAsync(quoteId, t.AdminId)).Error);
+        // An expired authorization is decided once its quote's validity is extended and its code regenerated.
         var code = (await service.RegenerateCodeAsync(authorizationId, t.AdminId)).Value.ApprovalCode;
+        Assert.Contains("vencida", (await service.DecideAsync(authorizationId, code, true, "Ana Pérez", "", t.AdminId)).Error);
+        using (var db = t.Db())
+        {
+            db.Quotes.Find(quoteId)!.ValidUntilUtc = DateTime.UtcNow.AddDays(15);
+            db.SaveChanges();
+        }
+        code = (await service.RegenerateCodeAsync(authorizationId, t.AdminId)).Value.ApprovalCode;
         Assert.Matches("^[0-9]{6}$", code);
         var wrong = code == "000000" ? "111111" : "000000";
         Assert.Contains("no es válido", (await service.DecideAsync(authorizationId, wrong, true, "Ana Pérez", "", t.AdminId)).Error);
