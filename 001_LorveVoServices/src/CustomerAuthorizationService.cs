@@ -194,6 +194,8 @@ public sealed class CustomerAuthorizationService
             return OperationResult.Fail("Autorización no encontrada.");
         if (entity.Status != "Pendiente")
             return OperationResult.Fail("La autorización ya tiene una decisión registrada.");
+        if (entity.Quote.Status is "Aprobada" or "Rechazada")
+            return OperationResult.Fail("La cotización ya tiene una decisión final.");
         if (entity.ExpiresAtUtc is not null && entity.ExpiresAtUtc < DateTime.UtcNow)
             return OperationResult.Fail("La autorización está vencida. Regenere el código o solicite una nueva.");
         if (Hash((approvalCode ?? string.Empty).Trim()) != entity.ApprovalCodeHash)

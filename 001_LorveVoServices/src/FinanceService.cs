@@ -227,7 +227,10 @@ public sealed class FinanceService
             session.ExpectedAmount += amount;
             session.UpdatedAtUtc = DateTime.UtcNow;
         }
-        await db.SaveChangesAsync(ct);
+        // PaidAmount is a concurrency token: a payment saved by someone else since the invoice was
+        // read makes this save fail instead of overwriting it.
+        try { await db.SaveChangesAsync(ct); }
+        catch (DbUpdateConcurrencyException) { return OperationResult.Fail("La factura recibió otro pago al mismo tiempo. Recárguela e intente de nuevo."); }
         await tx.CommitAsync(ct);
         await _auditService.WriteAsync(userId, "PAYMENT", nameof(Invoice), inv.Id.ToString(), $"{pay.PaymentNumber} · {amount:C} · {m}", ct);
         return OperationResult.Ok();
@@ -570,7 +573,8 @@ public sealed class FinanceService
             cash.UpdatedAtUtc = DateTime.UtcNow;
         }
 
-        await db.SaveChangesAsync(ct);
+        try { await db.SaveChangesAsync(ct); }
+        catch (DbUpdateConcurrencyException) { return OperationResult.Fail("La cuenta por pagar recibió otro pago al mismo tiempo. Recárguela e intente de nuevo."); }
         await tx.CommitAsync(ct);
         await _auditService.WriteAsync(userId, "PAYMENT", nameof(SupplierPayable), payable.Id.ToString(),
             $"{payment.PaymentNumber} · {amount:C} · {m}", ct);

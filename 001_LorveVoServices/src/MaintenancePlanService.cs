@@ -220,7 +220,7 @@ public sealed class MaintenancePlanService
             {
                 ServiceCatalogItemId = catalogId,
                 Quantity = decimal.Round(quantity, 2),
-                SortOrder = plan.Items.Count(x => x.IsActive) + 1
+                SortOrder = (plan.Items.Where(x => x.IsActive).Max(x => (int?)x.SortOrder) ?? 0) + 1
             });
         }
         plan.UpdatedAtUtc = DateTime.UtcNow;

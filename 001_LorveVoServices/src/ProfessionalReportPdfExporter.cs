@@ -556,11 +556,11 @@ public static class ProfessionalReportPdfExporter
             // Data shorter than 16 bytes is ignored and the report is built without a logo.
             if (jpeg is null || jpeg.Length < 16)
                 return;
-            if (!TryReadJpegDimensions(jpeg, out var width, out var height))
+            if (!TryReadJpegDimensions(jpeg, out var width, out var height, out var components))
                 return;
             // The array is copied so later changes to the caller's buffer do not alter the
             // embedded image.
-            _logo = new PdfImage(jpeg.ToArray(), width, height);
+            _logo = new PdfImage(jpeg.ToArray(), width, height, components);
         }
 
         public PdfPage AddPage()
@@ -603,9 +603,11 @@ public static class ProfessionalReportPdfExporter
             if (logoObject is int logoId && _logo is not null)
             {
                 // With DCTDecode the JPEG bytes are embedded unchanged. /Length must equal their
-                // byte count for the stream to parse.
+                // byte count for the stream to parse, and the colour space follows the frame's
+                // component count.
+                var colorSpace = _logo.Components switch { 1 => "DeviceGray", 4 => "DeviceCMYK", _ => "DeviceRGB" };
                 objects[logoId] = Combine(
-                    Ascii($"<< /Type /XObject /Subtype /Image /Width {_logo.Width} /Height {_logo.Height} /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Interpolate true /Length {_logo.Data.Length} >>\nstream\n"),
+                    Ascii($"<< /Type /XObject /Subtype /Image /Width {_logo.Width} /Height {_logo.Height} /ColorSpace /{colorSpace} /BitsPerComponent 8 /Filter /DCTDecode /Interpolate true /Length {_logo.Data.Length} >>\nstream\n"),
                     _logo.Data,
                     Ascii("\nendstream"));
             }
@@ -631,7 +633,7 @@ public static class ProfessionalReportPdfExporter
             }
 
             using var stream = new MemoryStream();
-            Write(stream, Ascii("%PDF-1.4\n%âãÏÓ\n"));
+            Write(stream, Latin1("%PDF-1.4\n%âãÏÓ\n"));
             var offsets = new Dictionary<int, long>();
             foreach (var item in objects)
             {
@@ -652,18 +654,19 @@ public static class ProfessionalReportPdfExporter
             return stream.ToArray();
         }
 
-        private sealed record PdfImage(byte[] Data, int Width, int Height);
+        private sealed record PdfImage(byte[] Data, int Width, int Height, int Components);
 
         /// <summary>
         /// This walks the JPEG markers up to the first start-of-frame segment. After the two length
-        /// bytes come precision (1 byte), height (2) and width (2), all big-endian, which is why
-        /// bytes offset+3 to offset+6 are read. Returns false when no frame header is found or
-        /// either size is zero.
+        /// bytes come precision (1 byte), height (2) and width (2), all big-endian, then the
+        /// component count (1), which is why bytes offset+3 to offset+7 are read. Returns false
+        /// when no frame header is found or either size is zero.
         /// </summary>
-        private static bool TryReadJpegDimensions(byte[] data, out int width, out int height)
+        private static bool TryReadJpegDimensions(byte[] data, out int width, out int height, out int components)
         {
             width = 0;
             height = 0;
+            components = 0;
             if (data.Length < 10 || data[0] != 0xFF || data[1] != 0xD8)
                 return false;
 
@@ -701,10 +704,11 @@ public static class ProfessionalReportPdfExporter
                 // dimensions.
                 var isStart = marker is 0xC0 or 0xC1 or 0xC2 or 0xC3 or 0xC5 or 0xC6 or 0xC7
                     or 0xC9 or 0xCA or 0xCB or 0xCD or 0xCE or 0xCF;
-                if (isStart && segmentLength >= 7)
+                if (isStart && segmentLength >= 8)
                 {
                     height = (data[offset + 3] << 8) | data[offset + 4];
                     width = (data[offset + 5] << 8) | data[offset + 6];
+                    components = data[offset + 7];
                     return width > 0 && height > 0;
                 }
 

@@ -86,11 +86,10 @@ public sealed class QuoteService
         await using var db = dbFactory!.Create();
         var quote = await db.Quotes.Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == quoteId && x.IsActive, cancellationToken);
         if (quote is null) return OperationResult.Fail("Cotización no encontrada."); if (quote.Status is "Aprobada" or "Rechazada") return OperationResult.Fail("La cotización ya tiene una decisión final y no puede editarse.");
-        // Quantity and price are rounded to 2 decimals, but LineTotal is rounded from the
-        // unrounded product. Example: 1.005 * 10 gives 10.05, while the stored 1.00 * 10 would
-        // give 10.00. SortOrder counts only active lines, so it can repeat a number left by a
-        // removed line.
-        var item = new QuoteItem { QuoteId = quote.Id, ItemType = NormalizeItemType(itemType), Code = Clean(code).ToUpperInvariant(), Description = desc, Quantity = decimal.Round(quantity, 2), UnitPrice = decimal.Round(unitPrice, 2), LineTotal = decimal.Round(quantity * unitPrice, 2), IsTaxable = taxable, SortOrder = quote.Items.Count(x => x.IsActive) + 1 };
+        // Quantity and price are rounded to 2 decimals, and LineTotal is the product of the stored
+        // values. A new line sorts after the highest active line, so a removed line leaves no
+        // repeated number.
+        var item = new QuoteItem { QuoteId = quote.Id, ItemType = NormalizeItemType(itemType), Code = Clean(code).ToUpperInvariant(), Description = desc, Quantity = decimal.Round(quantity, 2), UnitPrice = decimal.Round(unitPrice, 2), LineTotal = decimal.Round(decimal.Round(quantity, 2) * decimal.Round(unitPrice, 2), 2), IsTaxable = taxable, SortOrder = (quote.Items.Where(x => x.IsActive).Max(x => (int?)x.SortOrder) ?? 0) + 1 };
         quote.Items.Add(item); Recalculate(quote); quote.UpdatedAtUtc = DateTime.UtcNow; await db.SaveChangesAsync(cancellationToken); await auditService.WriteAsync(userId, "ADD_ITEM", nameof(Quote), quote.Id.ToString(), item.ItemType + " · " + item.Description, cancellationToken); return OperationResult.Ok();
     }
     public async Task<OperationResult> RemoveItemAsync(int itemId, int userId, CancellationToken cancellationToken = default)
@@ -108,9 +107,8 @@ public sealed class QuoteService
         await ServicePermissionGuard.RequireAsync(dbFactory!, userId, "QUOTES.APPROVE", cancellationToken);
         await using var db = dbFactory!.Create();
         var quote = await db.Quotes.Include(x => x.Items).Include(x => x.VehicleReception).FirstOrDefaultAsync(x => x.Id == quoteId && x.IsActive, cancellationToken);
-        // Unlike the edit paths, this does not check the current status, so a decided quote can be
-        // decided again and its DecisionAtUtc is overwritten.
-        if (quote is null) return OperationResult.Fail("Cotización no encontrada."); if (!quote.Items.Any(x => x.IsActive)) return OperationResult.Fail("No puede aprobar o rechazar una cotización sin conceptos.");
+        // As on the edit paths, a quote with a final decision cannot be decided again.
+        if (quote is null) return OperationResult.Fail("Cotización no encontrada."); if (quote.Status is "Aprobada" or "Rechazada") return OperationResult.Fail("La cotización ya tiene una decisión final."); if (!quote.Items.Any(x => x.IsActive)) return OperationResult.Fail("No puede aprobar o rechazar una cotización sin conceptos.");
         quote.Status = approved ? "Aprobada" : "Rechazada"; quote.DecisionAtUtc = DateTime.UtcNow; quote.DecisionNotes = Clean(notes); quote.UpdatedAtUtc = DateTime.UtcNow;
         // Only approval moves the reception to "Aprobado". A rejection leaves the reception status
         // as it was.

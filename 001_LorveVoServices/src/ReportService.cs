@@ -119,7 +119,7 @@ public sealed partial class ReportService
                     x.Technician != null ? x.Technician.FullName : "Sin asignar",
                     x.ServiceBay != null ? x.ServiceBay.Name : "—",
                     x.EstimatedDeliveryUtc.HasValue
-                        ? x.EstimatedDeliveryUtc.Value.ToString("MM/dd HH:mm")
+                        ? DateTime.SpecifyKind(x.EstimatedDeliveryUtc.Value, DateTimeKind.Utc).ToLocalTime().ToString("MM/dd HH:mm")
                         : "—"))
                 .ToListAsync(ct),
 
@@ -308,11 +308,10 @@ public sealed partial class ReportService
             .Where(x => x.IsActive && x.BalanceDue > 0)
             .SumAsync(x => (decimal?)x.BalanceDue, ct) ?? 0;
 
-        // These line filters check the line's IsActive but not the invoice's, unlike TopServices,
-        // so this figure can differ from the top-services total.
+        // These line filters check both the line's and the invoice's IsActive, as TopServices does.
         summary.PartsRevenue = await db.InvoiceItems
             .AsNoTracking()
-            .Where(x => x.IsActive &&
+            .Where(x => x.IsActive && x.Invoice.IsActive &&
                         x.Invoice.InvoiceDateUtc >= fromUtc &&
                         x.Invoice.InvoiceDateUtc < toExclusiveUtc &&
                         x.ItemType == "Pieza")
@@ -320,7 +319,7 @@ public sealed partial class ReportService
 
         summary.LaborRevenue = await db.InvoiceItems
             .AsNoTracking()
-            .Where(x => x.IsActive &&
+            .Where(x => x.IsActive && x.Invoice.IsActive &&
                         x.Invoice.InvoiceDateUtc >= fromUtc &&
                         x.Invoice.InvoiceDateUtc < toExclusiveUtc &&
                         x.ItemType == "Mano de obra")

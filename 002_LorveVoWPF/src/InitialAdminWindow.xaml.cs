@@ -64,9 +64,10 @@ public partial class InitialAdminWindow : Window
 
     private async System.Threading.Tasks.Task CreateAsync()
     {
+        // Kept disabled while the service call is awaited, so Enter does not start a second
+        // creation; the finally re-enables it on every path.
+        if (!CreateButton.IsEnabled) return;
         ErrorText.Text = string.Empty;
-        // Kept disabled while the service call is awaited; the finally re-enables it on every
-        // path.
         CreateButton.IsEnabled = false;
         try
         {

@@ -39,8 +39,10 @@ public partial class LoginWindow : Window
     private async void PasswordInput_KeyDown(object sender, KeyEventArgs e) { if (e.Key != Key.Enter) return; e.Handled = true; await SignInAsync(); }
     private async Task SignInAsync()
     {
+        // A disabled button means a sign-in is already running, and Enter must not start a second.
         // Clearing the message means only the current attempt's error is shown. The finally block
         // re-enables the button on every path.
+        if (!LoginButton.IsEnabled) return;
         ErrorText.Text = string.Empty; LoginButton.IsEnabled = false;
         try
         {

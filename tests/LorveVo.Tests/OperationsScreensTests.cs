@@ -57,10 +57,10 @@ public class OperationsScreensTests
         using (var db = t.Db()) Assert.Equal(60_000, db.Vehicles.Single().Mileage);
     }
 
-    private static Quote AddDraftQuote(TestDb t, VehicleReception reception)
+    private static Quote AddDraftQuote(TestDb t, VehicleReception reception, string number = "COT-1")
     {
         using var db = t.Db();
-        var quote = new Quote { VehicleReceptionId = reception.Id, QuoteNumber = "COT-1", QuoteDateUtc = DateTime.UtcNow, ValidUntilUtc = DateTime.UtcNow.AddDays(15), Status = "Borrador", CreatedByUserId = t.AdminId };
+        var quote = new Quote { VehicleReceptionId = reception.Id, QuoteNumber = number, QuoteDateUtc = DateTime.UtcNow, ValidUntilUtc = DateTime.UtcNow.AddDays(15), Status = "Borrador", CreatedByUserId = t.AdminId };
         db.Quotes.Add(quote);
         db.SaveChanges();
         return quote;
@@ -112,8 +112,11 @@ public class OperationsScreensTests
 
         Assert.True((await service.RecordDecisionAsync(quote.Id, false, "Caro", t.AdminId)).Success);
         using (var db = t.Db()) Assert.Equal("Recibido", db.VehicleReceptions.Find(reception.Id)!.Status);
-        Assert.True((await service.RecordDecisionAsync(quote.Id, true, null, t.AdminId)).Success);
-        using (var db = t.Db()) Assert.Equal("Aprobado", db.VehicleReceptions.Find(reception.Id)!.Status);
+        Assert.Contains("decisión final", (await service.RecordDecisionAsync(quote.Id, true, null, t.AdminId)).Error);
+        var approved = AddDraftQuote(t, AddReception(t, "Q4"), "COT-2");
+        await service.AddItemAsync(approved.Id, "Pieza", "", "Filtro", 1, 20, true, t.AdminId);
+        Assert.True((await service.RecordDecisionAsync(approved.Id, true, null, t.AdminId)).Success);
+        using (var db = t.Db()) Assert.Equal("Aprobado", db.VehicleReceptions.Find(approved.VehicleReceptionId)!.Status);
         Assert.False((await service.AddItemAsync(quote.Id, "Pieza", "", "Otra", 1, 5, true, t.AdminId)).Success);
         header = (await service.GetAsync(quote.Id))!;
         header.Status = "Enviada";

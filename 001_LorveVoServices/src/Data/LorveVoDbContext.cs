@@ -111,6 +111,11 @@ public class LorveVoDbContext : DbContext
         modelBuilder.Entity<InventoryItem>().Property(x => x.RowVersion).IsRowVersion();
         modelBuilder.Entity<Quote>().Property(x => x.RowVersion).IsRowVersion();
         modelBuilder.Entity<WorkOrder>().Property(x => x.RowVersion).IsRowVersion();
+        // Paid amounts and a bay's status are compared on save, so two users paying the same bill
+        // or taking the same free bay at once cannot both succeed.
+        modelBuilder.Entity<Invoice>().Property(x => x.PaidAmount).IsConcurrencyToken();
+        modelBuilder.Entity<SupplierPayable>().Property(x => x.PaidAmount).IsConcurrencyToken();
+        modelBuilder.Entity<ServiceBay>().Property(x => x.Status).IsConcurrencyToken();
 
         modelBuilder.Entity<Quote>().HasOne(x => x.CreatedByUser).WithMany().HasForeignKey(x => x.CreatedByUserId);
         modelBuilder.Entity<VehicleInspection>().HasOne(x => x.InspectedByUser).WithMany().HasForeignKey(x => x.InspectedByUserId);

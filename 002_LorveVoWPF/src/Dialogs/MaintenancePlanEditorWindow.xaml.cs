@@ -41,8 +41,8 @@ public partial class MaintenancePlanEditorWindow : Window
         MonthsBox.Text = plan.IntervalMonths?.ToString(CultureInfo.InvariantCulture) ?? "";
         MileageBox.Text = plan.IntervalMileage?.ToString(CultureInfo.InvariantCulture) ?? "";
         // "0.##" keeps at most two decimals and drops trailing zeros, so 150.50 shows "150.5" and
-        // 150 shows "150".
-        PackagePriceBox.Text = plan.PackagePrice.ToString("0.##", CultureInfo.InvariantCulture);
+        // 150 shows "150". The current culture is used, as Save_Click parses with it first.
+        PackagePriceBox.Text = plan.PackagePrice.ToString("0.##", CultureInfo.CurrentCulture);
         NotesBox.Text = plan.Notes;
     }
 

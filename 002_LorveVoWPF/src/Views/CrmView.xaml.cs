@@ -20,20 +20,21 @@ public partial class CrmView : UserControl
     /// <summary>
     /// Reloads all three grids in sequence, whichever search box changed.
     /// </summary>
-    private async System.Threading.Tasks.Task LoadAsync()
+    private async System.Threading.Tasks.Task LoadAsync(System.Threading.CancellationToken ct = default)
     {
-        OpportunityGrid.ItemsSource = await _service.GetCrmOpportunitiesAsync();
-        CampaignGrid.ItemsSource = await _service.SearchCampaignsAsync(CampaignSearchBox.Text);
-        ContactGrid.ItemsSource = await _service.SearchCustomerContactsAsync(ContactSearchBox.Text);
+        OpportunityGrid.ItemsSource = await _service.GetCrmOpportunitiesAsync(ct);
+        CampaignGrid.ItemsSource = await _service.SearchCampaignsAsync(CampaignSearchBox.Text, ct);
+        ContactGrid.ItemsSource = await _service.SearchCustomerContactsAsync(ContactSearchBox.Text, ct);
     }
     /// <summary>
     /// Shared by both search boxes. Each keystroke cancels the previous 220 ms wait, so only the
-    /// last change in a pause reloads. A load already past the wait is not cancelled.
+    /// last change in a pause reloads, and also a load still running, so older results never
+    /// replace newer ones.
     /// </summary>
     private async void SearchChanged(object s, TextChangedEventArgs e)
     {
         _cts?.Cancel(); _cts=new System.Threading.CancellationTokenSource();
-        try { await System.Threading.Tasks.Task.Delay(220,_cts.Token); await LoadAsync(); } catch(OperationCanceledException){}
+        try { await System.Threading.Tasks.Task.Delay(220,_cts.Token); await LoadAsync(_cts.Token); } catch(OperationCanceledException){}
     }
     private async void Campaign_Click(object s, RoutedEventArgs e)
     {

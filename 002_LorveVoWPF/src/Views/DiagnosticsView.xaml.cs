@@ -56,7 +56,10 @@ public partial class DiagnosticsView : UserControl
     private async void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (Grid.SelectedItem is LorveVo.Services.Models.VehicleDiagnosticListItem item)
+        {
             await OpenEditorAsync(item.Id);
+            await ReloadAsync();
+        }
     }
 
     /// <summary>

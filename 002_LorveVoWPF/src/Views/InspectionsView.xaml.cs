@@ -62,7 +62,7 @@ public partial class InspectionsView : UserControl
 
     private async void GridInspections_MouseDoubleClick(object sender,System.Windows.Input.MouseButtonEventArgs e)
     {
-        if(GridInspections.SelectedItem is VehicleInspectionListItem row)await OpenAsync(row.Id);
+        if(GridInspections.SelectedItem is VehicleInspectionListItem row){await OpenAsync(row.Id);await LoadAsync();}
     }
 
     private async Task OpenAsync(int id)

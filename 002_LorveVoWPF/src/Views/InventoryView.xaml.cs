@@ -14,7 +14,7 @@ public partial class InventoryView : UserControl
 {
     private readonly InventoryService _service;
     private readonly AuthenticatedUser _user;
-    private CancellationTokenSource? _cts;
+    private readonly Dictionary<Func<CancellationToken,Task>,CancellationTokenSource> _cts=new();
 
     public InventoryView(InventoryService service, AuthenticatedUser user)
     {
@@ -55,19 +55,20 @@ public partial class InventoryView : UserControl
         => MovementsGrid.ItemsSource=await _service.GetMovementsAsync(MovementSearchBox.Text,ct);
 
     /// <summary>
-    /// One token source serves all four search boxes. A keystroke in any box cancels a search from
-    /// another box that is still waiting or running, and only the last one within 250 ms runs.
+    /// Each search box has its own token source, keyed by its load. A keystroke cancels that box's
+    /// search still waiting or running, so only its last change within 250 ms runs, and the other
+    /// boxes' searches go on.
     /// </summary>
     private async Task DebounceAsync(Func<CancellationToken,Task> action)
     {
-        _cts?.Cancel();
-        _cts=new CancellationTokenSource();
+        if(_cts.TryGetValue(action,out var previous))previous.Cancel();
+        var cts=_cts[action]=new CancellationTokenSource();
         try
         {
-            await Task.Delay(250,_cts.Token);
+            await Task.Delay(250,cts.Token);
             // Cancellation during the service call ends in the same empty catch, leaving that grid
             // as it was.
-            await action(_cts.Token);
+            await action(cts.Token);
         }
         catch(OperationCanceledException){}
     }

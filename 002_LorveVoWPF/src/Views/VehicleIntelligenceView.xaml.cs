@@ -16,10 +16,11 @@ public partial class VehicleIntelligenceView : UserControl
     private readonly VehicleIntelligenceService _service;
     private CancellationTokenSource? _searchCts;
     /// <summary>
-    /// True while the combo's items and selection are being replaced, so SelectionChanged does not
-    /// load a snapshot for each step; the snapshot is then loaded once at the end.
+    /// Above zero while the combo's items and selection are being replaced, so SelectionChanged
+    /// does not load a snapshot for each step; the snapshot is then loaded once at the end. A count,
+    /// so an overlapping load ending first does not clear it for the other.
     /// </summary>
-    private bool _loadingVehicles;
+    private int _loadingVehicles;
 
     public VehicleIntelligenceView(VehicleIntelligenceService service)
     {
@@ -32,16 +33,16 @@ public partial class VehicleIntelligenceView : UserControl
         };
     }
 
-    private async Task LoadVehiclesAsync()
+    private async Task LoadVehiclesAsync(CancellationToken ct = default)
     {
-        _loadingVehicles = true;
+        _loadingVehicles++;
 
         try
         {
             // Read before ItemsSource is replaced, because the new list no longer holds the old
             // selection.
             var selectedId = (VehicleCombo.SelectedItem as IntelligentVehicleOption)?.Id;
-            var items = await _service.SearchVehiclesAsync(SearchBox.Text);
+            var items = await _service.SearchVehiclesAsync(SearchBox.Text, ct);
 
             VehicleCombo.ItemsSource = items;
 
@@ -61,7 +62,7 @@ public partial class VehicleIntelligenceView : UserControl
         }
         finally
         {
-            _loadingVehicles = false;
+            _loadingVehicles--;
         }
 
         // Runs after the finally block, once the flag is off. An empty result returns before this,
@@ -223,8 +224,8 @@ public partial class VehicleIntelligenceView : UserControl
         object sender,
         TextChangedEventArgs e)
     {
-        // Each keystroke cancels the pending delay, so a search only runs after 250 ms without
-        // typing.
+        // Each keystroke cancels the pending delay and a search still running, so a search only
+        // runs after 250 ms without typing and older results never replace newer ones.
         _searchCts?.Cancel();
         _searchCts = new CancellationTokenSource();
 
@@ -234,7 +235,7 @@ public partial class VehicleIntelligenceView : UserControl
                 250,
                 _searchCts.Token);
 
-            await LoadVehiclesAsync();
+            await LoadVehiclesAsync(_searchCts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -246,7 +247,7 @@ public partial class VehicleIntelligenceView : UserControl
         SelectionChangedEventArgs e)
     {
         // Ignores the selection changes made by LoadVehiclesAsync itself.
-        if (_loadingVehicles)
+        if (_loadingVehicles > 0)
         {
             return;
         }

@@ -58,7 +58,7 @@ public partial class WorkOrdersView : System.Windows.Controls.UserControl
 
     private async void Grid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        if (Grid.SelectedItem is WorkOrderListItem w) await OpenEditorAsync(w.Id);
+        if (Grid.SelectedItem is WorkOrderListItem w) { await OpenEditorAsync(w.Id); await ReloadAsync(); }
     }
 
     private async Task OpenEditorAsync(int id)
