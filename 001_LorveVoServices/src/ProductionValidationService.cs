@@ -8,16 +8,16 @@ public ProductionValidationService(DbContextFactory dbFactory){_dbFactory=dbFact
 public async Task<ProductionValidationReport>RunAsync(CancellationToken cancellationToken=default){var report=new ProductionValidationReport();await using var db=_dbFactory.Create();try{var connected=await db.Database.CanConnectAsync(cancellationToken);Add(report,"Base de datos","Conexión SQL Server",connected?"OK":"ERROR",connected?"Conexión establecida correctamente.":"No fue posible conectar con SQL Server.",true);if(!connected)return report;}catch(Exception ex){Add(report,"Base de datos","Conexión SQL Server","ERROR",ex.Message,true);return report;}
 // The table name is passed as the {0} parameter, not concatenated; OBJECT_ID with 'U' matches only
 // user tables, so a view with the same name counts as missing.
-int cta=0;foreach(string t in CriticalTables){int n=await db.Database.SqlQueryRaw<int>("SELECT CAST(CASE WHEN OBJECT_ID({0}, 'U') IS NULL THEN 0 ELSE 1 END AS int) AS [Value]",t).SingleAsync(cancellationToken);if(n==0)cta++;}
-Add(report,"Base de datos","Tablas críticas",cta==0?"OK":"ERROR",cta==0?$"{CriticalTables.Length} tablas críticas presentes.":$"Faltan {cta} tablas críticas.",true);
+int missingTables=0;foreach(string t in CriticalTables){int n=await db.Database.SqlQueryRaw<int>("SELECT CAST(CASE WHEN OBJECT_ID({0}, 'U') IS NULL THEN 0 ELSE 1 END AS int) AS [Value]",t).SingleAsync(cancellationToken);if(n==0)missingTables++;}
+Add(report,"Base de datos","Tablas críticas",missingTables==0?"OK":"ERROR",missingTables==0?$"{CriticalTables.Length} tablas críticas presentes.":$"Faltan {missingTables} tablas críticas.",true);
 // When any critical table is missing, the run stops before the deeper checks because they query
 // those tables by name and would fail; the report then holds only connection, table and stop
 // entries.
-if(cta>0){Add(report,"Base de datos","Continuidad de validación","ERROR","La validación profunda se detuvo para evitar consultas sobre tablas inexistentes.",true);return report;}
+if(missingTables>0){Add(report,"Base de datos","Continuidad de validación","ERROR","La validación profunda se detuvo para evitar consultas sobre tablas inexistentes.",true);return report;}
 // The version must match "37.1" exactly under ordinal comparison, so "37.10" or " 37.1" fail;
 // SingleOrDefault throws if the key appears more than once. A missing setting is reported as "no
 // definido".
-var schem=await db.SystemSettings.AsNoTracking().Where(x=>x.Key=="System.SchemaVersion").Select(x=>x.Value).SingleOrDefaultAsync(cancellationToken);bool schemaOk=string.Equals(schem,RequiredSchemaVersion,StringComparison.Ordinal);Add(report,"Base de datos","Versión de esquema",schemaOk?"OK":"ERROR",schemaOk?"Esquema SQL 37.1 confirmado.":$"Esquema detectado: {schem??"no definido"}; requerido: {RequiredSchemaVersion}.",true);
+var schemaVersion=await db.SystemSettings.AsNoTracking().Where(x=>x.Key=="System.SchemaVersion").Select(x=>x.Value).SingleOrDefaultAsync(cancellationToken);bool schemaOk=string.Equals(schemaVersion,RequiredSchemaVersion,StringComparison.Ordinal);Add(report,"Base de datos","Versión de esquema",schemaOk?"OK":"ERROR",schemaOk?"Esquema SQL 37.1 confirmado.":$"Esquema detectado: {schemaVersion??"no definido"}; requerido: {RequiredSchemaVersion}.",true);
 // Both the role and the user must be active; an active user whose only Administrador role is
 // inactive does not count.
 var admins=await db.Database.SqlQueryRaw<int>("""
@@ -28,12 +28,11 @@ WHERE u.IsActive = 1 AND EXISTS (
     INNER JOIN Roles r ON r.Id = ur.RoleId
     WHERE ur.UserId = u.Id AND r.IsActive = 1 AND r.Name = N'Administrador')
 """).SingleAsync(cancellationToken);Add(report,"Seguridad","Administrador activo",admins>0?"OK":"ERROR",admins>0?$"Administradores activos: {admins}.":"No existe ningún Administrador activo.",true);
-// The name says admins but this counts any active user with no role at all. It only warns and does
-// not block.
-var adminsSinRol=await db.Database.SqlQueryRaw<int>("""
+// This counts any active user with no role at all. It only warns and does not block.
+var usersWithoutRole=await db.Database.SqlQueryRaw<int>("""
 SELECT COUNT(*) AS [Value] FROM Users u
 WHERE u.IsActive = 1 AND NOT EXISTS (SELECT 1 FROM UserRoles ur WHERE ur.UserId = u.Id)
-""").SingleAsync(cancellationToken);Add(report,"Seguridad","Usuarios activos con rol",adminsSinRol==0?"OK":"ADVERTENCIA",adminsSinRol==0?"Todos los usuarios activos tienen al menos un rol.":$"Usuarios activos sin rol: {adminsSinRol}.",false);
+""").SingleAsync(cancellationToken);Add(report,"Seguridad","Usuarios activos con rol",usersWithoutRole==0?"OK":"ADVERTENCIA",usersWithoutRole==0?"Todos los usuarios activos tienen al menos un rol.":$"Usuarios activos sin rol: {usersWithoutRole}.",false);
 var stockNeg=await db.Database.SqlQueryRaw<int>("SELECT COUNT(*) AS [Value] FROM InventoryItems WHERE StockQuantity < 0").SingleAsync(cancellationToken);Add(report,"Inventario","Existencias negativas",stockNeg==0?"OK":"ERROR",stockNeg==0?"No existen artículos con stock negativo.":$"Artículos con stock negativo: {stockNeg}.",true);
 // The query folds zero or one open session into 0 and returns the full count only when two or more
 // are open, so 0 means "at most one open", never "none open".
