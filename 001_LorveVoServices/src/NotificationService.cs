@@ -12,13 +12,13 @@ namespace LorveVo.Services;
 /// </summary>
 public sealed class NotificationService
 {
-    private readonly DbContextFactory adb;
-    private readonly AuditService adc;
+    private readonly DbContextFactory _dbFactory;
+    private readonly AuditService _auditService;
 
     public NotificationService(DbContextFactory dbFactory, AuditService audit)
     {
-        adb = dbFactory;
-        adc = audit;
+        _dbFactory = dbFactory;
+        _auditService = audit;
     }
 
     /// <summary>
@@ -31,14 +31,14 @@ public sealed class NotificationService
         var now = DateTime.UtcNow;
         var candidates = new List<Candidate>();
 
-        await using (var db = adb.Create())
+        await using (var db = _dbFactory.Create())
         {
             // Agenda: citas activas con menos de 24 horas.
-            var apts = await db.Appointments.AsNoTracking()
+            var appointments = await db.Appointments.AsNoTracking()
                 .Where(x => x.IsActive && (x.Status == "Programada" || x.Status == "Confirmada") && x.ScheduledAtUtc >= now && x.ScheduledAtUtc <= now.AddHours(24))
                 .Select(x => new { x.Id, x.ScheduledAtUtc, x.ServiceType, Customer = x.Customer.FirstName + " " + x.Customer.LastName, Plate = x.Vehicle != null ? x.Vehicle.LicensePlate : "" })
                 .ToListAsync(ct);
-            foreach (var a in apts)
+            foreach (var a in appointments)
                 candidates.Add(new Candidate($"APT:{a.Id}", "Agenda", "Info", "Cita próxima", $"{a.Customer} · {a.Plate} · {a.ServiceType}", nameof(Appointment), a.Id, a.ScheduledAtUtc));
 
             // Mantenimiento: recordatorios abiertos vencidos o próximos a 14 días o 500 km.
@@ -128,11 +128,11 @@ public sealed class NotificationService
                 candidates.Add(new Candidate($"WAR:{w.Id}", "Garantías", "Info", "Garantía próxima a vencer", $"{w.WarrantyNumber} · {w.Plate}", nameof(Warranty), w.Id, w.EndDateUtc));
 
             // Nómina técnica: período aprobado pendiente de pago efectivo.
-            var payments = await db.TechnicianPayrollPeriods.AsNoTracking()
+            var payrollPeriods = await db.TechnicianPayrollPeriods.AsNoTracking()
                 .Where(x => x.IsActive && x.Status == "Aprobada" && x.PaidAtUtc == null)
                 .Select(x => new { x.Id, x.PeriodNumber, x.TotalPay })
                 .ToListAsync(ct);
-            foreach (var p in payments)
+            foreach (var p in payrollPeriods)
                 candidates.Add(new Candidate($"PAY:{p.Id}", "Nómina", "Advertencia", "Nómina aprobada pendiente de pago", $"{p.PeriodNumber} · Total {p.TotalPay:C}", nameof(TechnicianPayrollPeriod), p.Id, null));
 
             // Clientes: autorizaciones por vencer.
@@ -179,7 +179,7 @@ public sealed class NotificationService
 
     public async Task<IReadOnlyList<NotificationListItem>> GetActiveAsync(int userId, string? search = null, CancellationToken ct = default)
     {
-        await using var db = adb.Create();
+        await using var db = _dbFactory.Create();
         var term = (search ?? "").Trim();
         var q = db.SystemNotifications.AsNoTracking().Where(x => x.IsActive && !x.IsDismissed && x.TargetUserId == userId);
         if (term.Length > 0) q = q.Where(x => x.Title.Contains(term) || x.Message.Contains(term) || x.Category.Contains(term) || x.Severity.Contains(term));
@@ -196,7 +196,7 @@ public sealed class NotificationService
 
     public async Task<NotificationSummary> GetSummaryAsync(int userId, CancellationToken ct = default)
     {
-        await using var db = adb.Create();
+        await using var db = _dbFactory.Create();
         var q = db.SystemNotifications.AsNoTracking().Where(x => x.IsActive && !x.IsDismissed && x.TargetUserId == userId && !x.IsRead);
         // These are four separate count queries over the same unread, active, non-dismissed
         // filter. Total is their sum only when every severity is one of the three values.
@@ -205,8 +205,8 @@ public sealed class NotificationService
 
     public async Task<OperationResult> MarkReadAsync(int id, int userId, CancellationToken ct = default)
     {
-        await ServicePermissionGuard.RequireAsync(adb, userId, "NOTIFICATIONS.VIEW", ct);
-        await using var db = adb.Create();
+        await ServicePermissionGuard.RequireAsync(_dbFactory, userId, "NOTIFICATIONS.VIEW", ct);
+        await using var db = _dbFactory.Create();
         // The filter on TargetUserId means an Id belonging to another user reports as not found
         // instead of being changed.
         var entity = await db.SystemNotifications.FirstOrDefaultAsync(n => n.Id == id && n.TargetUserId == userId, ct);
@@ -218,21 +218,21 @@ public sealed class NotificationService
 
     public async Task<OperationResult> MarkAllReadAsync(int userId, CancellationToken ct = default)
     {
-        await ServicePermissionGuard.RequireAsync(adb, userId, "NOTIFICATIONS.VIEW", ct);
-        await using var db = adb.Create();
+        await ServicePermissionGuard.RequireAsync(_dbFactory, userId, "NOTIFICATIONS.VIEW", ct);
+        await using var db = _dbFactory.Create();
         var entities = await db.SystemNotifications.Where(x => x.TargetUserId == userId && x.IsActive && !x.IsDismissed && !x.IsRead).ToListAsync(ct);
         foreach (var entity in entities) { entity.IsRead = true; entity.ReadAtUtc = DateTime.UtcNow; entity.UpdatedAtUtc = DateTime.UtcNow; }
         await db.SaveChangesAsync(ct);
         // The audit entry is written after the save and receives no cancellation token, so ct
         // cannot stop it once the reads are saved. The count can be 0 when nothing was unread.
-        await adc.WriteAsync(userId, "READ_ALL", nameof(SystemNotification), null, $"{entities.Count} notificaciones", default);
+        await _auditService.WriteAsync(userId, "READ_ALL", nameof(SystemNotification), null, $"{entities.Count} notificaciones", default);
         return OperationResult.Ok();
     }
     public async Task<OperationResult> DismissAsync(int id, int userId, CancellationToken ct = default)
     {
         // Dismissing requires NOTIFICATIONS.EDIT, while reading only requires NOTIFICATIONS.VIEW.
-        await ServicePermissionGuard.RequireAsync(adb, userId, "NOTIFICATIONS.EDIT", ct);
-        await using var db = adb.Create();
+        await ServicePermissionGuard.RequireAsync(_dbFactory, userId, "NOTIFICATIONS.EDIT", ct);
+        await using var db = _dbFactory.Create();
         var entity = await db.SystemNotifications.FirstOrDefaultAsync(n => n.Id == id && n.TargetUserId == userId, ct);
         if (entity is null) return OperationResult.Fail("Notificación no encontrada.");
         // Clearing IsActive hides the row at once, and IsDismissed keeps RefreshAsync from
