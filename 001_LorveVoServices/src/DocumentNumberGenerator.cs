@@ -11,8 +11,8 @@ internal static class DocumentNumberGenerator
 
     public static async Task<string> NextAsync(LorveVoDbContext db, string code, DateTime utcDate, CancellationToken cancellationToken = default)
     {
-        // Input is trimmed, upper-cased, and stripped to letters, digits and '-'. For example, "
-        // in v" becomes "INV" and shares that counter.
+        // Input is trimmed, upper-cased, and stripped to letters, digits and '-'. For example,
+        // " in v" becomes "INV" and shares that counter.
         var normalized = new string((code ?? string.Empty).Trim().ToUpperInvariant().Where(ch => char.IsLetterOrDigit(ch) || ch == '-').ToArray());
         if (normalized.Length == 0 || normalized.Length > 20) throw new ArgumentException("Código documental inválido.", nameof(code));
         // The day is taken in UTC, so the counter resets at UTC midnight.
