@@ -18,27 +18,27 @@ public sealed class VehicleIntelligenceService
     {
         await using var db = _factory.Create();
 
-        var q = (search ?? string.Empty).Trim();
+        var term = (search ?? string.Empty).Trim();
 
         var query = db.Vehicles
             .AsNoTracking()
             .Include(v => v.Customer)
             .Where(v => v.IsActive);
 
-        if (q.Length > 0)
+        if (term.Length > 0)
         {
             query = query.Where(v =>
-                v.LicensePlate.Contains(q) ||
-                v.Vin.Contains(q) ||
-                v.Make.Contains(q) ||
-                v.Model.Contains(q) ||
-                v.Customer.FirstName.Contains(q) ||
-                v.Customer.LastName.Contains(q));
+                v.LicensePlate.Contains(term) ||
+                v.Vin.Contains(term) ||
+                v.Make.Contains(term) ||
+                v.Model.Contains(term) ||
+                v.Customer.FirstName.Contains(term) ||
+                v.Customer.LastName.Contains(term));
         }
 
         // Results are not paged; an empty or whitespace search returns every active vehicle
         // ordered by plate.
-        var rows = await query
+        return await query
             .OrderBy(v => v.LicensePlate)
             .Select(v => new IntelligentVehicleOption(
                 v.Id,
@@ -47,8 +47,6 @@ public sealed class VehicleIntelligenceService
                 v.Customer.FirstName + " " + v.Customer.LastName,
                 v.Mileage))
             .ToListAsync(ct);
-
-        return rows;
     }
 
     public async Task<VehicleIntelligenceSnapshot?> GetSnapshotAsync(int vehicleId, CancellationToken ct = default)
