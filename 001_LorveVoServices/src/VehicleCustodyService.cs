@@ -65,7 +65,7 @@ public sealed class VehicleCustodyService
 
     public async Task<VehicleCustodySummary> GetSummaryAsync(CancellationToken cancellationToken = default)
     {
-        var todayUtc = DateTime.SpecifyKind(DateTime.Today, DateTimeKind.Local).ToUniversalTime();
+        var todayUtc = DateTime.Today.ToUniversalTime();
         await using var db = _dbFactory.Create();
         var open = db.VehicleCustodyRecords.AsNoTracking().Where(x => x.IsActive && x.ReleasedAtUtc == null);
         return new VehicleCustodySummary(
