@@ -539,7 +539,7 @@ public sealed partial class ReportService
                 {
                     Name = x.Key,
                     Amount =
-                        x.Sum(y => (decimal)y.Amount)
+                        x.Sum(y => y.Amount)
                 })
                 .OrderByDescending(x => x.Amount)
                 .Select(x => new ReportNamedAmountItem(
@@ -562,7 +562,7 @@ public sealed partial class ReportService
                 {
                     Name = x.Key,
                     Amount =
-                        x.Sum(y => (decimal)y.LineTotal)
+                        x.Sum(y => y.LineTotal)
                 })
                 .OrderByDescending(x => x.Amount)
                 .Take(10)
@@ -597,7 +597,7 @@ public sealed partial class ReportService
                         x.Key.LastName,
                     Amount =
                         x.Sum(y =>
-                            (decimal)y.TotalAmount)
+                            y.TotalAmount)
                 })
                 .OrderByDescending(x => x.Amount)
                 .Take(10)
@@ -615,7 +615,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.TotalAmount)
+                                y.TotalAmount)
             })
             .ToListAsync(ct);
 
@@ -625,7 +625,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.Amount)
+                                y.Amount)
             })
             .ToListAsync(ct);
 
@@ -635,7 +635,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.Amount)
+                                y.Amount)
             })
             .ToListAsync(ct);
 
@@ -645,7 +645,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.Amount)
+                                y.Amount)
             })
             .ToListAsync(ct);
 
