@@ -46,8 +46,9 @@ public sealed partial class ReportService
             .Where(x => x.IsActive && !FinalWorkOrderStatuses.Contains(x.Status));
 
         // Initializers run in written order, so the queries run one after another on the same
-        // context.
-        var summary = new DashboardSummary
+        // context. Empty tables give zeros and empty lists, because the sums fall back to 0m when
+        // there are no rows.
+        return new DashboardSummary
         {
             VehiclesInShop =
                 await receptions.CountAsync(ct),
@@ -169,10 +170,6 @@ public sealed partial class ReportService
                     x.StockQuantity <= 0 ? "Agotado" : "Bajo"))
                 .ToListAsync(ct)
         };
-
-        // Empty tables give zeros and empty lists, because the sums fall back to 0m when there are
-        // no rows.
-        return summary;
     }
 
     /// <summary>
