@@ -70,8 +70,8 @@ public sealed partial class ReportService
                 ct),
 
             // La agenda es el día en que el asesor debe asomarse al panel: se
-            // incluyen las citas ya atendidas para no mostrar "0 hoy" á media
-            // mañana, pero se salta las canceladas para no engañarnos.
+            // incluyen las citas ya atendidas para no mostrar "0 hoy" a media
+            // mañana, pero se saltan las canceladas para no engañarnos.
             AppointmentsToday = await db.Appointments.AsNoTracking().CountAsync(x =>
                 x.IsActive &&
                 x.ScheduledAtUtc >= dayStartUtc &&
@@ -79,11 +79,11 @@ public sealed partial class ReportService
                 x.Status != "Cancelada",
                 ct),
 
-            // "enReparación" se mide á nivel de puesto: una bahía distinta con
+            // OccupiedBays se mide a nivel de puesto: una bahía distinta con
             // una OT asignada siquiera (p. ej. Esperando piezas) sigue contando
             // como ocupada. Es una cuenta deliberadamente independiente del
             // filtro de IsActive de la bahía: queremos que un puesto bloqueado
-            // sigue viéndose como ocupado hasta que se libere de verdad.
+            // siga viéndose como ocupado hasta que se libere de verdad.
             OccupiedBays = await workOrders
                 .Where(x => x.ServiceBayId != null)
                 .Select(x => x.ServiceBayId)
