@@ -254,10 +254,10 @@ public static class ProfessionalReportPdfExporter
             EnsureSpace(96);
             _page.FillRect(Margin, _y - 72, 528, 72, PdfColor.LightBlue);
             Text(56, _y - 20, 10, "Documento generado por LorveVo", bold: true, color: PdfColor.Navy);
-            var paymentMessage = string.IsNullOrWhiteSpace(_profile.CommercialMessage)
+            var commercialMessage = string.IsNullOrWhiteSpace(_profile.CommercialMessage)
                 ? "La información refleja los datos registrados en el sistema para el período seleccionado."
                 : _profile.CommercialMessage;
-            Text(56, _y - 39, 8.3, Truncate(paymentMessage, 500, 8.3), color: PdfColor.Muted);
+            Text(56, _y - 39, 8.3, Truncate(commercialMessage, 500, 8.3), color: PdfColor.Muted);
             var invoiceNote = string.IsNullOrWhiteSpace(_profile.InvoiceFooter)
                 ? "Conserve este PDF como evidencia gerencial; el CSV permanece disponible para análisis externo."
                 : _profile.InvoiceFooter;
