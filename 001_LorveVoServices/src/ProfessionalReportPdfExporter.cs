@@ -382,7 +382,7 @@ public static class ProfessionalReportPdfExporter
             }
 
             var index = 0;
-            foreach (var original in rowList)
+            foreach (var row in rowList)
             {
                 // Each row is 22 pt tall. When a row would fall below BottomLimit, a new page
                 // starts and the header is repeated. The alternating row shading carries on across
@@ -401,7 +401,7 @@ public static class ProfessionalReportPdfExporter
                     _page.StrokeRect(x, _y - 22, widths[col], 22, 0.35, PdfColor.Line);
                     // A row with fewer cells than headers gets blank cells, and extra cells are
                     // ignored.
-                    var value = col < original.Length ? original[col] : string.Empty;
+                    var value = col < row.Length ? row[col] : string.Empty;
                     _page.Text(x + 6, _y - 15, fontSize, Normalize(Truncate(value, widths[col], fontSize)), color: PdfColor.Text);
                     x += widths[col];
                 }
