@@ -255,10 +255,10 @@ public sealed class PayrollService
     public async Task<PayrollSummary> GetSummaryAsync(CancellationToken ct = default)
     {
         await using var db = _dbFactory.Create();
-        var now = DateTime.UtcNow.Date;
+        var today = DateTime.UtcNow.Date;
         // This is the first day of the current UTC month. On the 17th, 1 − 17 = −16 days goes back
         // to the 1st. PaidThisMonth takes payments in [month, next).
-        var month = now.AddDays(1 - DateTime.UtcNow.Day);
+        var month = today.AddDays(1 - DateTime.UtcNow.Day);
         var next = month.AddMonths(1);
         return new PayrollSummary
         {
