@@ -254,10 +254,10 @@ public static class ProfessionalReportPdfExporter
             EnsureSpace(96);
             _page.FillRect(Margin, _y - 72, 528, 72, PdfColor.LightBlue);
             Text(56, _y - 20, 10, "Documento generado por LorveVo", bold: true, color: PdfColor.Navy);
-            var paymentMessage = string.IsNullOrWhiteSpace(_profile.CommercialMessage)
+            var commercialMessage = string.IsNullOrWhiteSpace(_profile.CommercialMessage)
                 ? "La información refleja los datos registrados en el sistema para el período seleccionado."
                 : _profile.CommercialMessage;
-            Text(56, _y - 39, 8.3, Truncate(paymentMessage, 500, 8.3), color: PdfColor.Muted);
+            Text(56, _y - 39, 8.3, Truncate(commercialMessage, 500, 8.3), color: PdfColor.Muted);
             var invoiceNote = string.IsNullOrWhiteSpace(_profile.InvoiceFooter)
                 ? "Conserve este PDF como evidencia gerencial; el CSV permanece disponible para análisis externo."
                 : _profile.InvoiceFooter;
@@ -382,7 +382,7 @@ public static class ProfessionalReportPdfExporter
             }
 
             var index = 0;
-            foreach (var original in rowList)
+            foreach (var row in rowList)
             {
                 // Each row is 22 pt tall. When a row would fall below BottomLimit, a new page
                 // starts and the header is repeated. The alternating row shading carries on across
@@ -401,7 +401,7 @@ public static class ProfessionalReportPdfExporter
                     _page.StrokeRect(x, _y - 22, widths[col], 22, 0.35, PdfColor.Line);
                     // A row with fewer cells than headers gets blank cells, and extra cells are
                     // ignored.
-                    var value = col < original.Length ? original[col] : string.Empty;
+                    var value = col < row.Length ? row[col] : string.Empty;
                     _page.Text(x + 6, _y - 15, fontSize, Normalize(Truncate(value, widths[col], fontSize)), color: PdfColor.Text);
                     x += widths[col];
                 }

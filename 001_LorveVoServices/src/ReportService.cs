@@ -46,8 +46,9 @@ public sealed partial class ReportService
             .Where(x => x.IsActive && !FinalWorkOrderStatuses.Contains(x.Status));
 
         // Initializers run in written order, so the queries run one after another on the same
-        // context.
-        var summary = new DashboardSummary
+        // context. Empty tables give zeros and empty lists, because the sums fall back to 0m when
+        // there are no rows.
+        return new DashboardSummary
         {
             VehiclesInShop =
                 await receptions.CountAsync(ct),
@@ -69,8 +70,8 @@ public sealed partial class ReportService
                 ct),
 
             // La agenda es el día en que el asesor debe asomarse al panel: se
-            // incluyen las citas ya atendidas para no mostrar "0 hoy" á media
-            // mañana, pero se salta las canceladas para no engañarnos.
+            // incluyen las citas ya atendidas para no mostrar "0 hoy" a media
+            // mañana, pero se saltan las canceladas para no engañarnos.
             AppointmentsToday = await db.Appointments.AsNoTracking().CountAsync(x =>
                 x.IsActive &&
                 x.ScheduledAtUtc >= dayStartUtc &&
@@ -78,11 +79,11 @@ public sealed partial class ReportService
                 x.Status != "Cancelada",
                 ct),
 
-            // "enReparación" se mide á nivel de puesto: una bahía distinta con
+            // OccupiedBays se mide a nivel de puesto: una bahía distinta con
             // una OT asignada siquiera (p. ej. Esperando piezas) sigue contando
             // como ocupada. Es una cuenta deliberadamente independiente del
             // filtro de IsActive de la bahía: queremos que un puesto bloqueado
-            // sigue viéndose como ocupado hasta que se libere de verdad.
+            // siga viéndose como ocupado hasta que se libere de verdad.
             OccupiedBays = await workOrders
                 .Where(x => x.ServiceBayId != null)
                 .Select(x => x.ServiceBayId)
@@ -169,10 +170,6 @@ public sealed partial class ReportService
                     x.StockQuantity <= 0 ? "Agotado" : "Bajo"))
                 .ToListAsync(ct)
         };
-
-        // Empty tables give zeros and empty lists, because the sums fall back to 0m when there are
-        // no rows.
-        return summary;
     }
 
     /// <summary>
@@ -539,7 +536,7 @@ public sealed partial class ReportService
                 {
                     Name = x.Key,
                     Amount =
-                        x.Sum(y => (decimal)y.Amount)
+                        x.Sum(y => y.Amount)
                 })
                 .OrderByDescending(x => x.Amount)
                 .Select(x => new ReportNamedAmountItem(
@@ -562,7 +559,7 @@ public sealed partial class ReportService
                 {
                     Name = x.Key,
                     Amount =
-                        x.Sum(y => (decimal)y.LineTotal)
+                        x.Sum(y => y.LineTotal)
                 })
                 .OrderByDescending(x => x.Amount)
                 .Take(10)
@@ -597,7 +594,7 @@ public sealed partial class ReportService
                         x.Key.LastName,
                     Amount =
                         x.Sum(y =>
-                            (decimal)y.TotalAmount)
+                            y.TotalAmount)
                 })
                 .OrderByDescending(x => x.Amount)
                 .Take(10)
@@ -615,7 +612,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.TotalAmount)
+                                y.TotalAmount)
             })
             .ToListAsync(ct);
 
@@ -625,7 +622,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.Amount)
+                                y.Amount)
             })
             .ToListAsync(ct);
 
@@ -635,7 +632,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.Amount)
+                                y.Amount)
             })
             .ToListAsync(ct);
 
@@ -645,7 +642,7 @@ public sealed partial class ReportService
             {
                 Day = x.Key,
                 Amount = x.Sum(y =>
-                                (decimal)y.Amount)
+                                y.Amount)
             })
             .ToListAsync(ct);
 
