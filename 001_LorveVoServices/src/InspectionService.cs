@@ -247,8 +247,8 @@ public sealed class InspectionService
         var imported = 0;
         // Files are copied to disk before the photo rows are saved. Missing files and files with
         // disallowed extensions are skipped, so imported can be zero and the call still succeeds.
-        var imported2 = await ImportPhotosAsync(item.VehicleInspectionId, item.Id, files, cancellationToken);
-        foreach (var photo in imported2)
+        var importedPhotos = await ImportPhotosAsync(item.VehicleInspectionId, item.Id, files, cancellationToken);
+        foreach (var photo in importedPhotos)
         {
             db.InspectionPhotos.Add(new InspectionPhoto
             {
