@@ -340,16 +340,16 @@ public sealed class MaintenancePlanService
                 CurrentMileage = x.Vehicle.Mileage
             })
             .ToListAsync(ct);
-        var now2 = DateTime.UtcNow;
+        var now = DateTime.UtcNow;
         return rows.Select(x =>
         {
             // Status is computed after materialization against one clock reading, so every row is
             // judged at the same instant. The rules must stay identical to the counts in
             // GetSummaryAsync. Overdue uses a strict date comparison but an inclusive mileage one.
             // Soon excludes anything overdue.
-            var overdue = (x.NextDueDateUtc != null && x.NextDueDateUtc < now2) ||
+            var overdue = (x.NextDueDateUtc != null && x.NextDueDateUtc < now) ||
                           (x.NextDueMileage != null && x.CurrentMileage != null && x.NextDueMileage <= x.CurrentMileage);
-            var soon = !overdue && ((x.NextDueDateUtc != null && x.NextDueDateUtc <= now2.AddDays(30)) ||
+            var soon = !overdue && ((x.NextDueDateUtc != null && x.NextDueDateUtc <= now.AddDays(30)) ||
                                     (x.NextDueMileage != null && x.CurrentMileage != null &&
                                      x.NextDueMileage <= x.CurrentMileage + 500));
             return new VehicleMaintenancePlanListItem(
