@@ -65,7 +65,7 @@ public sealed class AfterSalesService(DbContextFactory factory, AuditService aud
     public async Task<List<DeliverableWorkOrderOption>> GetDeliverableWorkOrdersAsync()
     {
         await using var db = factory.Create();
-        var items = await db.WorkOrders.AsNoTracking()
+        return await db.WorkOrders.AsNoTracking()
             .Include(w => w.VehicleReception).ThenInclude(r => r.Vehicle).ThenInclude(v => v.Customer)
             .Where(w => w.IsActive && (w.Status == "Completada" || w.Status == "Entregada"))
             .Where(w => !db.VehicleDeliveries.Any(d => d.WorkOrderId == w.Id && d.IsActive))
@@ -79,7 +79,6 @@ public sealed class AfterSalesService(DbContextFactory factory, AuditService aud
                 w.VehicleReception.Vehicle.Customer.FirstName + " " + w.VehicleReception.Vehicle.Customer.LastName,
                 w.VehicleReception.Vehicle.Mileage))
             .ToListAsync();
-        return items;
     }
 
     /// <summary>
