@@ -70,7 +70,7 @@ public sealed class WorkOrderService
     {
         await using var db = dbFactory.Create();
 
-        var quotes = await db.Quotes.AsNoTracking()
+        return await db.Quotes.AsNoTracking()
             .Where(q => q.IsActive && q.Status == "Aprobada")
             .OrderByDescending(q => q.QuoteDateUtc)
             .Where(q => !db.WorkOrders.Any(w => w.IsActive && w.QuoteId == q.Id))
@@ -80,8 +80,6 @@ public sealed class WorkOrderService
                 Display = q.QuoteNumber + " · " + q.VehicleReception.Vehicle.LicensePlate + " · " + q.VehicleReception.Vehicle.Make + " " + q.VehicleReception.Vehicle.Model + " · " + q.TotalAmount
             })
             .ToListAsync(cancellationToken);
-
-        return quotes;
     }
 
     public async Task<IReadOnlyList<TechnicianOption>> GetTechniciansAsync(CancellationToken cancellationToken = default)
