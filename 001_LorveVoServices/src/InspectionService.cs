@@ -200,9 +200,7 @@ public sealed class InspectionService
             {
                 // Unknown or blank statuses fall back to Pendiente, so a mistyped status blocks
                 // completion instead of passing as done.
-                var status = NormalizeStatus(updated.Status);
-
-                item.Status = status;
+                item.Status = NormalizeStatus(updated.Status);
                 item.TechnicianNotes = Clean(updated.TechnicianNotes);
                 item.Recommendation = Clean(updated.Recommendation);
                 item.UpdatedAtUtc = DateTime.UtcNow;
