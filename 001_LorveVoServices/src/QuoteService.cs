@@ -8,13 +8,13 @@ namespace LorveVo.Services;
 
 public sealed class QuoteService
 {
-    private readonly DbContextFactory? dbFactory;
+    private readonly DbContextFactory dbFactory;
     private readonly AuditService auditService;
     public QuoteService(DbContextFactory dbFactory, AuditService auditService) { this.dbFactory = dbFactory; this.auditService = auditService; }
     public async Task<IReadOnlyList<QuoteListItem>> SearchAsync(string? search, CancellationToken cancellationToken = default)
     {
         var term = (search ?? string.Empty).Trim();
-        await using var db = dbFactory!.Create();
+        await using var db = dbFactory.Create();
         var query = db.Quotes.AsNoTracking().Where(x => x.IsActive);
         // An empty or whitespace-only term returns all active quotes unfiltered. The customer name
         // is matched as "First Last", so a term that spans both names still matches.
@@ -26,15 +26,15 @@ public sealed class QuoteService
     }
     public async Task<IReadOnlyList<QuoteReceptionOption>> GetReceptionOptionsAsync(CancellationToken cancellationToken = default)
     {
-        await using var db = dbFactory!.Create();
+        await using var db = dbFactory.Create();
         // Lists only receptions that are active and not yet "Entregado" or "Cancelado", newest
         // first, as the candidates for a new quote.
         return await db.VehicleReceptions.AsNoTracking().Include(x => x.Vehicle).ThenInclude(x => x.Customer).Where(x => x.IsActive && x.Status != "Entregado" && x.Status != "Cancelado").OrderByDescending(x => x.ReceivedAtUtc).Select(x => new QuoteReceptionOption { Id = x.Id, Display = x.ReceptionNumber + " · " + x.Vehicle.LicensePlate + " · " + x.Vehicle.Make + " " + x.Vehicle.Model + " · " + x.Vehicle.Customer.FirstName + " " + x.Vehicle.Customer.LastName }).ToListAsync(cancellationToken);
     }
     public async Task<OperationResult<int>> CreateFromReceptionAsync(int receptionId, int userId, CancellationToken cancellationToken = default)
     {
-        await ServicePermissionGuard.RequireAsync(dbFactory!, userId, "QUOTES.EDIT", cancellationToken);
-        await using var db = dbFactory!.Create();
+        await ServicePermissionGuard.RequireAsync(dbFactory, userId, "QUOTES.EDIT", cancellationToken);
+        await using var db = dbFactory.Create();
         var reception = await db.VehicleReceptions.Include(x => x.Diagnostics).FirstOrDefaultAsync(x => x.Id == receptionId && x.IsActive, cancellationToken);
         if (reception is null) return OperationResult<int>.Fail("La recepción seleccionada no existe o está inactiva.");
         // Picks the most recently started diagnosis that is active and not cancelled. When there
@@ -50,15 +50,15 @@ public sealed class QuoteService
     }
     public async Task<Quote?> GetAsync(int id, CancellationToken cancellationToken = default)
     {
-        await using var db = dbFactory!.Create();
+        await using var db = dbFactory.Create();
         // Only active items are included, ordered by SortOrder, so soft-deleted lines never reach
         // the caller.
         return await db.Quotes.AsNoTracking().Include(x => x.VehicleReception).ThenInclude(x => x.Vehicle).ThenInclude(x => x.Customer).Include(x => x.VehicleDiagnostic).Include(x => x.Items.Where(i => i.IsActive).OrderBy(i => i.SortOrder)).Include(x => x.CreatedByUser).FirstOrDefaultAsync(x => x.Id == id && x.IsActive, cancellationToken);
     }
     public async Task<OperationResult> SaveHeaderAsync(Quote source, int userId, CancellationToken cancellationToken = default)
     {
-        await ServicePermissionGuard.RequireAsync(dbFactory!, userId, "QUOTES.EDIT", cancellationToken);
-        await using var db = dbFactory!.Create();
+        await ServicePermissionGuard.RequireAsync(dbFactory, userId, "QUOTES.EDIT", cancellationToken);
+        await using var db = dbFactory.Create();
         var entity = await db.Quotes.Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == source.Id && x.IsActive, cancellationToken);
         if (entity is null) return OperationResult.Fail("Cotización no encontrada.");
         // Seeds the original RowVersion with the caller's copy so that SaveChanges raises
@@ -81,9 +81,9 @@ public sealed class QuoteService
     }
     public async Task<OperationResult> AddItemAsync(int quoteId, string itemType, string code, string description, decimal quantity, decimal unitPrice, bool taxable, int userId, CancellationToken cancellationToken = default)
     {
-        await ServicePermissionGuard.RequireAsync(dbFactory!, userId, "QUOTES.EDIT", cancellationToken);
+        await ServicePermissionGuard.RequireAsync(dbFactory, userId, "QUOTES.EDIT", cancellationToken);
         var desc = Clean(description); if (desc.Length < 2) return OperationResult.Fail("Introduzca una descripción para el concepto."); if (quantity <= 0) return OperationResult.Fail("La cantidad debe ser mayor que cero."); if (unitPrice < 0) return OperationResult.Fail("El precio unitario no puede ser negativo.");
-        await using var db = dbFactory!.Create();
+        await using var db = dbFactory.Create();
         var quote = await db.Quotes.Include(x => x.Items).FirstOrDefaultAsync(x => x.Id == quoteId && x.IsActive, cancellationToken);
         if (quote is null) return OperationResult.Fail("Cotización no encontrada."); if (quote.Status is "Aprobada" or "Rechazada") return OperationResult.Fail("La cotización ya tiene una decisión final y no puede editarse.");
         // Quantity and price are rounded to 2 decimals, and LineTotal is the product of the stored
@@ -94,8 +94,8 @@ public sealed class QuoteService
     }
     public async Task<OperationResult> RemoveItemAsync(int itemId, int userId, CancellationToken cancellationToken = default)
     {
-        await ServicePermissionGuard.RequireAsync(dbFactory!, userId, "QUOTES.EDIT", cancellationToken);
-        await using var db = dbFactory!.Create();
+        await ServicePermissionGuard.RequireAsync(dbFactory, userId, "QUOTES.EDIT", cancellationToken);
+        await using var db = dbFactory.Create();
         var item = await db.QuoteItems.Include(x => x.Quote).ThenInclude(x => x.Items).FirstOrDefaultAsync(x => x.Id == itemId && x.IsActive, cancellationToken);
         if (item is null) return OperationResult.Fail("Concepto no encontrado."); if (item.Quote.Status is "Aprobada" or "Rechazada") return OperationResult.Fail("La cotización ya tiene una decisión final y no puede editarse.");
         // Removal is a soft delete. The line stays in Items with IsActive false, which Recalculate
@@ -104,8 +104,8 @@ public sealed class QuoteService
     }
     public async Task<OperationResult> RecordDecisionAsync(int quoteId, bool approved, string? notes, int userId, CancellationToken cancellationToken = default)
     {
-        await ServicePermissionGuard.RequireAsync(dbFactory!, userId, "QUOTES.APPROVE", cancellationToken);
-        await using var db = dbFactory!.Create();
+        await ServicePermissionGuard.RequireAsync(dbFactory, userId, "QUOTES.APPROVE", cancellationToken);
+        await using var db = dbFactory.Create();
         var quote = await db.Quotes.Include(x => x.Items).Include(x => x.VehicleReception).FirstOrDefaultAsync(x => x.Id == quoteId && x.IsActive, cancellationToken);
         // As on the edit paths, a quote with a final decision cannot be decided again.
         if (quote is null) return OperationResult.Fail("Cotización no encontrada."); if (quote.Status is "Aprobada" or "Rechazada") return OperationResult.Fail("La cotización ya tiene una decisión final."); if (!quote.Items.Any(x => x.IsActive)) return OperationResult.Fail("No puede aprobar o rechazar una cotización sin conceptos.");
@@ -149,12 +149,12 @@ public sealed class QuoteService
     /// An unrecognised item type becomes "Servicio", which Recalculate counts in OtherSubtotal.
     /// </summary>
     private static string NormalizeItemType(string? value){ var v=Clean(value); return v is "Mano de obra" or "Pieza" or "Servicio" or "Otro" ? v : "Servicio"; }
-    public async Task<IReadOnlyList<ServiceCatalogListItem>> GetCatalogOptionsAsync(CancellationToken cancellationToken=default){ await using var db=dbFactory!.Create(); return await db.ServiceCatalogItems.AsNoTracking().Where(x=>x.IsActive).OrderBy(x=>x.Category).ThenBy(x=>x.Name).Select(x=>new ServiceCatalogListItem(x.Id,x.Code,x.Name,x.Category,x.ItemType,x.Description,x.StandardHours,x.DefaultPrice,x.IsTaxable)).ToListAsync(cancellationToken); }
+    public async Task<IReadOnlyList<ServiceCatalogListItem>> GetCatalogOptionsAsync(CancellationToken cancellationToken=default){ await using var db=dbFactory.Create(); return await db.ServiceCatalogItems.AsNoTracking().Where(x=>x.IsActive).OrderBy(x=>x.Category).ThenBy(x=>x.Name).Select(x=>new ServiceCatalogListItem(x.Id,x.Code,x.Name,x.Category,x.ItemType,x.Description,x.StandardHours,x.DefaultPrice,x.IsTaxable)).ToListAsync(cancellationToken); }
     /// <summary>
     /// Delegates to AddItemAsync, which checks the permission again and applies the same
     /// validation, rounding and final-decision checks. The catalog price is copied into the line,
     /// so later catalog price changes never alter the quote.
     /// </summary>
-    public async Task<OperationResult> AddCatalogItemAsync(int quoteId,int catalogItemId,decimal quantity,int userId,CancellationToken cancellationToken=default){ await ServicePermissionGuard.RequireAsync(dbFactory!,userId,"QUOTES.EDIT",cancellationToken); await using var db=dbFactory!.Create(); ServiceCatalogItem? item=await db.ServiceCatalogItems.AsNoTracking().FirstOrDefaultAsync(x=>x.Id==catalogItemId && x.IsActive,cancellationToken); if(item is null) return OperationResult.Fail("El servicio de catálogo ya no está disponible."); return await AddItemAsync(quoteId,item.ItemType,item.Code,string.IsNullOrWhiteSpace(item.Description)?item.Name:item.Name+" · "+item.Description,quantity,item.DefaultPrice,item.IsTaxable,userId,cancellationToken); }
+    public async Task<OperationResult> AddCatalogItemAsync(int quoteId,int catalogItemId,decimal quantity,int userId,CancellationToken cancellationToken=default){ await ServicePermissionGuard.RequireAsync(dbFactory,userId,"QUOTES.EDIT",cancellationToken); await using var db=dbFactory.Create(); ServiceCatalogItem? item=await db.ServiceCatalogItems.AsNoTracking().FirstOrDefaultAsync(x=>x.Id==catalogItemId && x.IsActive,cancellationToken); if(item is null) return OperationResult.Fail("El servicio de catálogo ya no está disponible."); return await AddItemAsync(quoteId,item.ItemType,item.Code,string.IsNullOrWhiteSpace(item.Description)?item.Name:item.Name+" · "+item.Description,quantity,item.DefaultPrice,item.IsTaxable,userId,cancellationToken); }
     private static string Clean(string? value)=>string.IsNullOrWhiteSpace(value)?string.Empty:value.Trim();
 }
