@@ -12,7 +12,7 @@ public partial class CustomerAuthorizationsView : UserControl
     private readonly LorveVo.Services.CustomerAuthorizationService _service;
     private readonly AuthenticatedUser _user;
     private System.Threading.CancellationTokenSource? _candidateCts;
-    private System.Threading.CancellationTokenSource? _authCts;
+    private System.Threading.CancellationTokenSource? _authorizationCts;
 
     public CustomerAuthorizationsView(
         LorveVo.Services.CustomerAuthorizationService service,
@@ -172,14 +172,14 @@ public partial class CustomerAuthorizationsView : UserControl
     private async void AuthorizationSearchBox_TextChanged(
         object sender, TextChangedEventArgs e)
     {
-        _authCts?.Cancel();
-        _authCts = new System.Threading.CancellationTokenSource();
+        _authorizationCts?.Cancel();
+        _authorizationCts = new System.Threading.CancellationTokenSource();
         try
         {
-            await System.Threading.Tasks.Task.Delay(180, _authCts.Token);
+            await System.Threading.Tasks.Task.Delay(180, _authorizationCts.Token);
             AuthorizationGrid.ItemsSource = await _service
                 .SearchAsync(AuthorizationSearchBox.Text,
-                    _authCts.Token);
+                    _authorizationCts.Token);
         }
         catch (OperationCanceledException)
         {
