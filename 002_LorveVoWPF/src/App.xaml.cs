@@ -234,13 +234,13 @@ public partial class App : Application
         // Fails when the section is missing, the key is missing, or the value is null or
         // whitespace. A value that is neither a string nor null makes GetString throw, and that
         // error reaches the general startup catch.
-        if (!document.RootElement.TryGetProperty("ConnectionStrings", out JsonElement conn) ||
-            !conn.TryGetProperty("LorveVo", out JsonElement field) ||
-            string.IsNullOrWhiteSpace(field.GetString()))
+        if (!document.RootElement.TryGetProperty("ConnectionStrings", out JsonElement connectionStrings) ||
+            !connectionStrings.TryGetProperty("LorveVo", out JsonElement lorveVoConnection) ||
+            string.IsNullOrWhiteSpace(lorveVoConnection.GetString()))
         {
             throw new InvalidOperationException("ConnectionStrings:LorveVo no está configurada.");
         }
 
-        return field.GetString()!;
+        return lorveVoConnection.GetString()!;
     }
 }
