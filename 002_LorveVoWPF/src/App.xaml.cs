@@ -123,7 +123,7 @@ public partial class App : Application
             startup.SetStatus("Abriendo inicio de sesión...");
             LoginWindow login = new(auth, audit, customers, vehicles, receptions, inspections, diagnostics, quotes, workOrders, workshop, inventory, finance, payroll, attendance, vehicleCustody, afterSales, notifications, customerAuthorizations, documents, serviceCatalog, maintenancePlans, vehicleIntelligence, agenda, reports, administration, backup, environment, productionValidation, licenseService);
             // The login is shown before the status window closes, so a window stays open
-            // throughout. Nulling the field afterwards keeps the catch blocks from closing it a
+            // throughout. Nulling the variable afterwards keeps the catch blocks from closing it a
             // second time.
             login.Show();
             // Until now App.xaml's OnExplicitShutdown kept the closing activation and setup dialogs
