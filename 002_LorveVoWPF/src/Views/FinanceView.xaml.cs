@@ -21,11 +21,11 @@ namespace LorveVo.WPF.Views
         /// </summary>
         private CancellationTokenSource? _cts;
 
-        public FinanceView(FinanceService s, AuthenticatedUser u)
+        public FinanceView(FinanceService service, AuthenticatedUser user)
         {
             InitializeComponent();
-            _service = s;
-            _user = u;
+            _service = service;
+            _user = user;
             // Loaded fires each time the control enters the visual tree, so data is reloaded
             // whenever the view is shown again.
             Loaded += async (_, _) => await LoadAllAsync();
@@ -37,12 +37,12 @@ namespace LorveVo.WPF.Views
         /// </summary>
         private async Task LoadAllAsync()
         {
-            var sum = await _service.GetSummaryAsync();
-            InvoicedText.Text = sum.InvoicedToday.ToString("C");
-            CollectedText.Text = sum.CollectedToday.ToString("C");
-            OutstandingText.Text = sum.Outstanding.ToString("C");
-            CashStatusText.Text = sum.CashStatus;
-            ExpectedCashText.Text = sum.ExpectedCash.ToString("C") + " esperado";
+            var summary = await _service.GetSummaryAsync();
+            InvoicedText.Text = summary.InvoicedToday.ToString("C");
+            CollectedText.Text = summary.CollectedToday.ToString("C");
+            OutstandingText.Text = summary.Outstanding.ToString("C");
+            CashStatusText.Text = summary.CashStatus;
+            ExpectedCashText.Text = summary.ExpectedCash.ToString("C") + " esperado";
             InvoicesGrid.ItemsSource = await _service.SearchInvoicesAsync(InvoiceSearchBox.Text);
             PaymentsGrid.ItemsSource = await _service.SearchPaymentsAsync(PaymentSearchBox.Text);
         }
@@ -51,14 +51,14 @@ namespace LorveVo.WPF.Views
         /// Each call cancels the previous wait, so only the last keystroke within 250 ms runs its
         /// search. Only cancellation is swallowed; other errors reach the async void handler.
         /// </summary>
-        private async Task Debounce(Func<CancellationToken, Task> a)
+        private async Task Debounce(Func<CancellationToken, Task> action)
         {
             _cts?.Cancel();
             _cts = new();
             try
             {
                 await Task.Delay(250, _cts.Token);
-                await a(_cts.Token);
+                await action(_cts.Token);
             }
             catch (OperationCanceledException) { }
         }
@@ -145,10 +145,10 @@ namespace LorveVo.WPF.Views
         /// <summary>
         /// A null service error falls back to a generic message.
         /// </summary>
-        private static void Warn(string? t)
+        private static void Warn(string? text)
         {
             ModernDialog.Show(
-                t ?? "Operación no completada.",
+                text ?? "Operación no completada.",
                 "LorveVo",
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
