@@ -20,10 +20,10 @@ public partial class ReceptionDetailWindow : Window
         StatusText.Text = reception.Status;
         FuelText.Text = $"{reception.FuelLevelPercent}%";
         DeliveryText.Text = reception.EstimatedDeliveryAtUtc?.ToLocalTime().ToString("dd/MM/yyyy") ?? "Sin fecha definida";
-        ConcernText.Text = Empty(reception.CustomerConcern);
-        DamageText.Text = Empty(reception.VisibleDamageNotes);
-        WarningText.Text = Empty(reception.WarningLights);
-        BelongingsText.Text = Empty(reception.BelongingsNotes);
+        ConcernText.Text = TextOrPlaceholder(reception.CustomerConcern);
+        DamageText.Text = TextOrPlaceholder(reception.VisibleDamageNotes);
+        WarningText.Text = TextOrPlaceholder(reception.WarningLights);
+        BelongingsText.Text = TextOrPlaceholder(reception.BelongingsNotes);
 
         var root = StoragePaths.MediaRoot;
         // Only active photos whose file exists under the media root are displayed.
@@ -44,6 +44,6 @@ public partial class ReceptionDetailWindow : Window
     /// <summary>
     /// Null, empty or whitespace-only text is shown as "Sin observaciones".
     /// </summary>
-    private static string Empty(string? value)
+    private static string TextOrPlaceholder(string? value)
         => string.IsNullOrWhiteSpace(value) ? "Sin observaciones" : value;
 }
