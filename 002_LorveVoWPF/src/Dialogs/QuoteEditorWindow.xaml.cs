@@ -96,7 +96,7 @@ public partial class QuoteEditorWindow : Window
     {
         // Both values must parse before anything is assigned, so a bad entry leaves the quote
         // untouched.
-        if (!decimal.TryParse(DiscountBox.Text, out var discount) || !decimal.TryParse(TaxRateBox.Text, out var tax))
+        if (!decimal.TryParse(DiscountBox.Text, out var discount) || !decimal.TryParse(TaxRateBox.Text, out var taxRate))
         {
             ModernDialog.Show("Revise descuento e impuesto.", "LorveVo", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -106,7 +106,7 @@ public partial class QuoteEditorWindow : Window
         // converted to UTC.
         _quote.ValidUntilUtc = (ValidUntilPicker.SelectedDate ?? DateTime.Today.AddDays(15)).ToUniversalTime();
         _quote.DiscountAmount = discount;
-        _quote.TaxRate = tax;
+        _quote.TaxRate = taxRate;
         _quote.Status = ComboText(StatusCombo);
         _quote.Notes = NotesBox.Text;
         _quote.Terms = TermsBox.Text;
