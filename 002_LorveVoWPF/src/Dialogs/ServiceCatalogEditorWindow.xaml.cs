@@ -28,20 +28,20 @@ public partial class ServiceCatalogEditorWindow : Window
         }
     }
 
-    private void LoadEntity(ServiceCatalogItem x)
+    private void LoadEntity(ServiceCatalogItem entity)
     {
         TitleText.Text = "Editar servicio";
-        CodeBox.Text = x.Code;
-        NameBox.Text = x.Name;
-        DescriptionBox.Text = x.Description;
+        CodeBox.Text = entity.Code;
+        NameBox.Text = entity.Name;
+        DescriptionBox.Text = entity.Description;
         // "0.##" drops trailing zeros, so 2.50 hours shows as "2.5". Price always keeps two
         // decimals.
-        HoursBox.Text = x.StandardHours.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
-        PriceBox.Text = x.DefaultPrice.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture);
-        TaxableCheck.IsChecked = x.IsTaxable;
-        NotesBox.Text = x.Notes;
-        Select(CategoryCombo, x.Category);
-        Select(TypeCombo, x.ItemType);
+        HoursBox.Text = entity.StandardHours.ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
+        PriceBox.Text = entity.DefaultPrice.ToString("0.00", System.Globalization.CultureInfo.CurrentCulture);
+        TaxableCheck.IsChecked = entity.IsTaxable;
+        NotesBox.Text = entity.Notes;
+        Select(CategoryCombo, entity.Category);
+        Select(TypeCombo, entity.ItemType);
     }
 
     /// <summary>
