@@ -49,8 +49,8 @@ public partial class MaintenancePlanEditorWindow : Window
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
         // Blank or non-numeric text becomes null, meaning no interval of that kind.
-        int? months = int.TryParse(MonthsBox.Text, out var m) ? m : (int?)null;
-        int? mileage = int.TryParse(MileageBox.Text, out var k) ? k : (int?)null;
+        int? months = int.TryParse(MonthsBox.Text, out var m) ? m : null;
+        int? mileage = int.TryParse(MileageBox.Text, out var k) ? k : null;
         // The current culture is tried first, and the invariant culture is the fallback for text
         // the current culture rejects.
         if (!decimal.TryParse(PackagePriceBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var price)

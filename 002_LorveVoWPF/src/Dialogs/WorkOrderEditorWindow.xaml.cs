@@ -55,8 +55,8 @@ public partial class WorkOrderEditorWindow : Window
         var priority = (PriorityBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Normal";
         // SelectedValue is the option's Id, and it is only an int while something is selected.
         // Otherwise null is sent.
-        int? techId = TechnicianBox.SelectedValue is int technicianId ? technicianId : (int?)null;
-        int? bayId = BayBox.SelectedValue is int selectedBayId ? selectedBayId : (int?)null;
+        int? techId = TechnicianBox.SelectedValue is int technicianId ? technicianId : null;
+        int? bayId = BayBox.SelectedValue is int selectedBayId ? selectedBayId : null;
         var result = await _service.SaveAsync(_entity.Id, _entity.RowVersion, techId, bayId, status, priority, EstimatedDate.SelectedDate, NotesBox.Text, QcBox.Text, _user.Id);
         if (!result.Success)
         {
