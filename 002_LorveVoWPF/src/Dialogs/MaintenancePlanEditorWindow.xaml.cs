@@ -50,7 +50,7 @@ public partial class MaintenancePlanEditorWindow : Window
     {
         // Blank or non-numeric text becomes null, meaning no interval of that kind.
         int? months = int.TryParse(MonthsBox.Text, out var m) ? m : null;
-        int? mileage = int.TryParse(MileageBox.Text, out var k) ? k : null;
+        int? mileage = int.TryParse(MileageBox.Text, out var km) ? km : null;
         // The current culture is tried first, and the invariant culture is the fallback for text
         // the current culture rejects.
         if (!decimal.TryParse(PackagePriceBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var price)
