@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using LorveVo.Data;
-using LorveVo.Data.Entities;
 using LorveVo.Security;
 using LorveVo.Shared;
 using Microsoft.EntityFrameworkCore;

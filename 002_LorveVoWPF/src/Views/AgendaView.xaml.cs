@@ -87,5 +87,5 @@ public partial class AgendaView : UserControl
         if (!r.Success) Warn(r.Error); else await LoadAsync();
     }
 
-    private static void Warn(string t) => ModernDialog.Show(t ?? "Operación no completada.", "WELNETIX Solution", MessageBoxButton.OK, MessageBoxImage.Warning);
+    private static void Warn(string? t) => ModernDialog.Show(t ?? "Operación no completada.", "WELNETIX Solution", MessageBoxButton.OK, MessageBoxImage.Warning);
 }
